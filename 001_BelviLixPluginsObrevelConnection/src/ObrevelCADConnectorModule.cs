@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 
-using BelviLix.Plugins.UI.Models;
 using BelviLix.Plugins.Models;
 using BelviLix.Plugins.Models.AHU;
 using BelviLix.Plugins.ConnectionModule;
@@ -20,7 +19,7 @@ namespace BelviLix.Plugins.Obrevel.ConnectionModule
             revit = revitApplication;
         }
 
-        public virtual AhuProject OpenDimensioningSoftware(AhuProject projectIn, CustomerData customerData, ConnectionMode mode, out bool? retVal)
+        public override AhuProject OpenDimensioningSoftware(AhuProject projectIn, CustomerData customerData, ConnectionMode mode, out bool? retVal)
         {
             string mruUri = String.Empty;
             Registry.ReadString(customerData.RegistryFolder + @"\Any Version", "LastInstalledVersionFolder", ref mruUri);

@@ -1,7 +1,4 @@
-using BelviLix.Plugins.AutoCAD.BL.Controllers;
 using BelviLix.Plugins.AutoCAD.BL.Utils;
-using BelviLix.Plugins.Interfaces.OperationModes;
-using BelviLix.Plugins.MagiDefines;
 using BelviLix.Plugins.Models;
 using System.Runtime.Serialization;
 using System.Xml.Serialization;

@@ -8,14 +8,9 @@ using Autodesk.AutoCAD.DatabaseServices;
 using System.IO;
 using Media = System.Windows.Media;
 using BelviLix.Plugins.AutoCAD.BL.Utils;
-using BelviLix.Plugins.AutoCAD.BL.Controllers;
-using BelviLix.Plugins.Models.Ducts;
-using BelviLix.Plugins.Models.Systems;
 using BelviLix.Plugins.Models;
-using BelviLix.Plugins.Interfaces.OperationModes;
-using BelviLix.Plugins.MagiDefines;
+using static BelviLix.Plugins.MagiDefines;
 using System.Xml.Serialization;
-using BelviLix.Plugins.Exceptions;
 
 namespace BelviLix.Plugins.Models.AHU
 {

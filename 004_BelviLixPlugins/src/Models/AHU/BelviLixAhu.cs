@@ -94,7 +94,7 @@ namespace BelviLix.Plugins.Models.AHU
 
                 foreach (string handle in handles)
                 {
-                    string parent = MagiComUtils.GetMagiComUtilsInstance().GetPartAttribute<string>(handle, PluginAhu.ParentAhuAttributeName);
+                    string parent = MagiComUtils.GetMagiComUtilsInstance().GetPartAttribute<string>(handle, ParentAhuAttributeName);
                     if (parent == Handle)
                     {
                         BelviLixAhuComponent ahu_component = BelviLixAhuComponent.CreateAhu(BelviLixAhu.ReadAhu(handle, CustomerData));

@@ -76,7 +76,7 @@ namespace BelviLix.Plugins.Models.AHU
             copy.SaveAhu();
 
             // Update stub pipes
-            foreach (BelviLixAhuConnection conn in this.Connections)
+            foreach (BelviLixAhuConnection conn in copy.Connections)
             {
                 if (conn.ConnectionType == "pipe")
                 {
@@ -362,7 +362,7 @@ namespace BelviLix.Plugins.Models.AHU
             if (shapeName == "rect")
             {
                 double width = magiComUtils.GetPartAttribute<double>(ductHandle, "/part/width");
-                double height = magiComUtils.GetPartAttribute<double>(ductHandle, "part/height");
+                double height = magiComUtils.GetPartAttribute<double>(ductHandle, "/part/height");
                 // Exact comparison of doubles: a duct must have exactly the same size as the first
                 // connection; no tolerance is allowed.
                 if (width != this.Connections[0].Width || height != this.Connections[0].Height)

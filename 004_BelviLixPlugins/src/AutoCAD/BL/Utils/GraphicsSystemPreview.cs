@@ -128,7 +128,7 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
             // itself, so the view has something to frame.
             if ( (db.Extmax.X < db.Extmin.X) || 
                  (db.Extmax.Y < db.Extmin.Y) || 
-                 (db.Extmax.Z < db.Extmax.Z) )
+                 (db.Extmax.Z < db.Extmin.Z) )
             {
                 db.Extmin = new Point3d(0, 0, 0);
                 db.Extmax = new Point3d(400, 400, 400);

@@ -13,6 +13,7 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
         public enum JigglingResult
         {
             JigglingResultOk,
+            OK = JigglingResultOk,
             JigglingResultCancelled
         }
 

@@ -1325,7 +1325,7 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
             SetPartAttribute(PartHandle, "/Part/Custom/ExtentsMax", ext_max);            
         }
         
-        public bool GetPartCustomExtents(string PartHandle, ref Point3D ext_min, ref Point3D ext_max)
+        public bool GetPartCustomExtents(string PartHandle, out Point3D ext_min, out Point3D ext_max)
         {
             bool ret = false;
 
