@@ -49,6 +49,7 @@ namespace BelviLix.Plugins.AutoCAD
             try
             {
                 base.Initialize();
+                ComponentManager.ItemInitialized += new EventHandler<RibbonItemEventArgs>(ComponentManagerItemInitialized);
                 
                 // RibbonControl is created when the Panel is activated first time so the initializing is done by subscribing the ItemInitialized event
                 ComponentManager.ItemInitialized += delegate(object s, RibbonItemEventArgs e)
@@ -243,6 +244,10 @@ namespace BelviLix.Plugins.AutoCAD
                         // Children are removed even when the unit was not replaced, so the install
                         // step below puts back the current component set.
                         ahu.Replace(matchingAhu);
+                    }
+                    else if (matchingAhu.UpdateAction == UpdateActions.UpdateToExisting)
+                    {
+                        ahu.UpdateData(matchingAhu);
                     }
                     
                     ahu.RemoveChildren(true);

@@ -15,5 +15,10 @@ namespace BelviLix.Plugins.UI
             this.DataContext = autoCADInstallViewModel;
             this.InitializeComponent();
         }
+
+        private void OkButtonClick(object sender, RoutedEventArgs e)
+        {
+            DialogResult = true;
+        }
     }
 }

@@ -136,7 +136,7 @@ namespace BelviLix.Plugins.ViewModels
                             // block.
                             if (ahu_.UpdateAction == UpdateActions.UpdateToExisting || ahu_.UpdateAction == UpdateActions.None)
                             {
-                                ACAD.DatabaseServices.DBObject clone = transaction.GetObject(ACAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database.GetObjectId(false, new ACAD.Runtime.Handle(AcadHandlesList.GetStringAsLong(ahu_.Handle)), 0), ACAD.DatabaseServices.OpenMode.ForRead);
+                                ACAD.DatabaseServices.DBObject clone = transaction.GetObject(ACAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database.GetObjectId(false, new ACAD.DatabaseServices.Handle(AcadHandlesList.GetStringAsLong(ahu_.Handle)), 0), ACAD.DatabaseServices.OpenMode.ForRead);
 
                                 // If components are included, then clone original component matrix
                                 if (clone is ACAD.DatabaseServices.Entity)
