@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 
 using Autodesk.AutoCAD.Runtime;
 
@@ -35,7 +34,7 @@ namespace BelviLix.Plugins.AutoCAD
         private static ObrevelAhuPluginApplication current;
 
         public ObrevelAhuPluginApplication()
-            : base("Obrevel AHU", Path.Combine(Path.GetDirectoryName(typeof(ObrevelAhuPluginApplication).Assembly.Location), "ObrevelAhuPlugin.log4net.config"))
+            : base("Obrevel AHU", "ObrevelAhuPlugin.log4net.config")
         {
             CustomerData = new CustomerData
             {
