@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 using BelviLix.Plugins.Models;
@@ -12,11 +13,13 @@ namespace BelviLix.Plugins.ViewModels
     /// </summary>
     public class InstallViewModel : VMBase
     {
+        private readonly CustomerData customerData;
         private PluginAhu currentAhuOrComponent = null;
 
         public InstallViewModel(PluginPlatform platform, CustomerData customerData, List<BelviLixProjectSystem> projectSystems, AhuProject project, InstallViewMode mode, bool validateSystems, bool includeComponents)
         {
             Mode = mode;
+            this.customerData = customerData;
             ProjectSystems = projectSystems ?? new List<BelviLixProjectSystem>();
             ValidateSystems = validateSystems;
             AhusAndComponentsVM = new List<InstallPluginAhuViewModel>();
@@ -73,8 +76,17 @@ namespace BelviLix.Plugins.ViewModels
                 {
                     currentAhuOrComponent = value;
                     OnPropertyChanged("CurrentAhuOrComponent");
+                    OnPropertyChanged("Warnings");
                 }
             }
+        }
+
+        /// <summary>
+        /// The warnings of the shown entry, one a line.
+        /// </summary>
+        public string Warnings
+        {
+            get { return currentAhuOrComponent == null ? string.Empty : string.Join(Environment.NewLine, currentAhuOrComponent.Validate(customerData, ValidateSystems)); }
         }
 
         private void AddEntry(PluginAhu ahu, CustomerData customerData, InstallViewMode mode)
