@@ -71,7 +71,11 @@ namespace BelviLix.Plugins.AutoCAD
                 AhuProject project = current.CommandInsertAhu(ref validateSystems, current.CustomerData);
                 bool? accepted;
                 AhuProject projectOut = current.ConnectorModule.OpenDimensioningSoftware(project, current.CustomerData, ConnectionMode.New, out accepted);
-                if (accepted == true)
+                if (accepted == null)
+                {
+                    System.Windows.MessageBox.Show("The dimensioning program could not be started. Insert command will be cancelled.", current.CustomerData.GetApplicationNameVersion());
+                }
+                else if (accepted == true)
                 {
                     current.ShowInstallDialog(validateSystems, current.CustomerData, projectOut, InstallViewMode.InsertMode);
                 }
