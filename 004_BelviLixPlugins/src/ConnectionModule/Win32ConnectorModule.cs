@@ -71,7 +71,8 @@ namespace BelviLix.Plugins.ConnectionModule
 
             try
             {
-                var startInfo = new ProcessStartInfo(programPath, arguments);
+                // One quoted argument, so that a space in a path or a name does not split it.
+                var startInfo = new ProcessStartInfo(programPath, "\"" + arguments + "\"");
                 startInfo.UseShellExecute = false;
                 log.Info("Starting " + programPath + " " + arguments);
                 using (var process = Process.Start(startInfo))
