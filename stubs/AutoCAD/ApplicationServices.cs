@@ -15,9 +15,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
     {
         private static readonly List<string> partialMenus = new List<string>();
 
-        /// <summary>The menu files loaded so far, in load order.</summary>
-        public static IList<string> PartialMenus { get { return partialMenus.AsReadOnly(); } }
-
         /// <summary>Records the menu; loading a menu that is already loaded throws.</summary>
         public static void LoadPartialMenu(string cuixPath)
         {
@@ -39,20 +36,9 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
     public sealed class DocumentLock : IDisposable
     {
-        private Document document;
+        internal DocumentLock() { }
 
-        internal DocumentLock(Document document)
-        {
-            this.document = document;
-            document.LockCount++;
-        }
-
-        public void Dispose()
-        {
-            if (document == null) return;
-            document.LockCount--;
-            document = null;
-        }
+        public void Dispose() { }
     }
 
     public class Document
@@ -76,17 +62,14 @@ namespace Autodesk.AutoCAD.ApplicationServices
         /// <summary>The database's transaction manager, so document and database share one transaction stack.</summary>
         public TransactionManager TransactionManager { get { return Database.TransactionManager; } }
 
-        /// <summary>Number of locks not yet disposed.</summary>
-        public int LockCount { get; internal set; }
-
         /// <summary>The strings given to SendStringToExecute, in order.</summary>
         public IList<string> SentStrings { get { return sentStrings.AsReadOnly(); } }
 
-        public DocumentLock LockDocument() { return new DocumentLock(this); }
+        public DocumentLock LockDocument() { return new DocumentLock(); }
 
         public DocumentLock LockDocument(DocumentLockMode mode, string globalCommandName, string localCommandName, bool promptIfFails)
         {
-            return new DocumentLock(this);
+            return new DocumentLock();
         }
 
         public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand)
@@ -127,11 +110,6 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
             if (name == null || !systemVariables.TryGetValue(name, out value))
                 throw new ArgumentException("Unknown system variable " + name + ".", "name");
             return value;
-        }
-
-        public static void SetSystemVariable(string name, object value)
-        {
-            systemVariables[name] = value;
         }
 
         public static void ShowAlertDialog(string message)

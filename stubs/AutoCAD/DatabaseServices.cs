@@ -24,14 +24,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         ExtendedDataRegAppName = 1001,
     }
 
-    public struct Handle : IEquatable<Handle>
+    public struct Handle
     {
         private readonly long value;
         public Handle(long value) { this.value = value; }
         public long Value { get { return value; } }
-        public bool Equals(Handle other) { return value == other.value; }
-        public override bool Equals(object obj) { return obj is Handle && Equals((Handle)obj); }
-        public override int GetHashCode() { return value.GetHashCode(); }
         /// <summary>Upper-case hex without leading zeros, e.g. "1A3F".</summary>
         public override string ToString() { return value.ToString("X"); }
     }
@@ -80,9 +77,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public bool Equals(ObjectId other) { return ReferenceEquals(database, other.database) && handle == other.handle; }
-        public override bool Equals(object obj) { return obj is ObjectId && Equals((ObjectId)obj); }
-        public override int GetHashCode() { return handle.GetHashCode(); }
-        public override string ToString() { return "(" + (database == null ? "0" : Handle.ToString()) + ")"; }
     }
 
     public struct TypedValue
@@ -98,7 +92,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public short TypeCode { get { return typeCode; } }
         public object Value { get { return value; } }
-        public override string ToString() { return "(" + typeCode + "," + value + ")"; }
     }
 
     public sealed class ResultBuffer : IDisposable, IEnumerable
@@ -198,8 +191,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 else AddPoint(p);
             }
         }
-
-        public override string ToString() { return "(" + min + "," + max + ")"; }
     }
 
     public struct Extents2d
@@ -212,18 +203,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public abstract class HostApplicationServices
     {
-        private static Database workingDatabase;
-
-        /// <summary>The database set here, or else the active document's database.</summary>
+        /// <summary>The active document's database.</summary>
         public static Database WorkingDatabase
         {
             get
             {
-                if (workingDatabase != null) return workingDatabase;
                 var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
                 return doc == null ? null : doc.Database;
             }
-            set { workingDatabase = value; }
         }
     }
 
@@ -567,23 +554,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         /// <summary>
-        /// All applications' data as (1001, app) followed by its values, or null when there is
-        /// none. Setting it replaces the data of each application named by a 1001 group; a group
-        /// holding only the name removes that application's data.
+        /// Replaces the data of each application named by a 1001 group, (1001, app) followed by
+        /// its values; a group holding only the name removes that application's data.
         /// </summary>
         public ResultBuffer XData
         {
-            get
-            {
-                if (xdata.Count == 0) return null;
-                var rb = new ResultBuffer();
-                foreach (var app in xdata)
-                {
-                    rb.Add(new TypedValue((int)DxfCode.ExtendedDataRegAppName, app.Key));
-                    foreach (var v in app.Value) rb.Add(v);
-                }
-                return rb;
-            }
             set
             {
                 var result = new List<KeyValuePair<string, TypedValue[]>>(xdata);

@@ -105,28 +105,22 @@ namespace Autodesk.AutoCAD.EditorInput
 
     public class PointMonitorEventArgs : EventArgs
     {
-        public PointMonitorEventArgs(InputPointContext context) { Context = context; }
         public InputPointContext Context { get; private set; }
     }
 
     public class InputPointContext
     {
-        public InputPointContext(Point3d rawPoint) { RawPoint = rawPoint; }
         public Point3d RawPoint { get; private set; }
     }
 
+    /// <summary>Keeps nothing: the queued inputs carry the keywords.</summary>
     public class KeywordCollection
     {
-        private readonly List<string> globalNames = new List<string>();
-
         internal KeywordCollection() { }
 
-        public void Add(string globalName) { globalNames.Add(globalName); }
+        public void Add(string globalName) { }
 
-        public void Add(string globalName, string localName, string displayName, bool visible, bool enabled)
-        {
-            globalNames.Add(globalName);
-        }
+        public void Add(string globalName, string localName, string displayName, bool visible, bool enabled) { }
     }
 
     public abstract class PromptOptions

@@ -9,17 +9,14 @@ namespace Autodesk.AutoCAD.Geometry
     public struct Tolerance
     {
         private readonly double equalPoint;
-        private readonly double equalVector;
 
-        private Tolerance(double equalVector, double equalPoint)
+        private Tolerance(double equalPoint)
         {
-            this.equalVector = equalVector;
             this.equalPoint = equalPoint;
         }
 
-        public static Tolerance Global { get { return new Tolerance(1e-12, 1e-10); } }
+        public static Tolerance Global { get { return new Tolerance(1e-10); } }
         public double EqualPoint { get { return equalPoint; } }
-        public double EqualVector { get { return equalVector; } }
     }
 
     public struct Point2d
@@ -28,7 +25,6 @@ namespace Autodesk.AutoCAD.Geometry
         public Point2d(double x, double y) { this.x = x; this.y = y; }
         public double X { get { return x; } }
         public double Y { get { return y; } }
-        public override string ToString() { return "(" + x + "," + y + ")"; }
     }
 
     public struct Vector2d
@@ -54,8 +50,6 @@ namespace Autodesk.AutoCAD.Geometry
             double c = System.Math.Cos(angle), s = System.Math.Sin(angle);
             return new Vector2d(c * x - s * y, s * x + c * y);
         }
-
-        public override string ToString() { return "(" + x + "," + y + ")"; }
     }
 
     public struct Point3d : IEquatable<Point3d>
@@ -85,7 +79,6 @@ namespace Autodesk.AutoCAD.Geometry
         public bool Equals(Point3d other) { return x == other.x && y == other.y && z == other.z; }
         public override bool Equals(object obj) { return obj is Point3d && Equals((Point3d)obj); }
         public override int GetHashCode() { return x.GetHashCode() ^ (y.GetHashCode() * 397) ^ (z.GetHashCode() * 7919); }
-        public override string ToString() { return "(" + x + "," + y + "," + z + ")"; }
     }
 
     public struct Vector3d : IEquatable<Vector3d>
@@ -157,9 +150,6 @@ namespace Autodesk.AutoCAD.Geometry
         public static Vector3d operator *(double s, Vector3d v) { return v * s; }
 
         public bool Equals(Vector3d other) { return x == other.x && y == other.y && z == other.z; }
-        public override bool Equals(object obj) { return obj is Vector3d && Equals((Vector3d)obj); }
-        public override int GetHashCode() { return x.GetHashCode() ^ (y.GetHashCode() * 397) ^ (z.GetHashCode() * 7919); }
-        public override string ToString() { return "(" + x + "," + y + "," + z + ")"; }
     }
 
     public struct CoordinateSystem3d
@@ -295,11 +285,6 @@ namespace Autodesk.AutoCAD.Geometry
             for (int i = 0; i < 4; i++)
                 for (int j = 0; j < 4; j++) res[i * 4 + j] = m[i, 4 + j];
             return new Matrix3d(res);
-        }
-
-        public override string ToString()
-        {
-            return "(" + string.Join(",", Array.ConvertAll(ToArray(), v => v.ToString())) + ")";
         }
     }
 }

@@ -21,8 +21,7 @@ namespace Autodesk.AutoCAD.GraphicsInterface
 
     public class VisualStyle : IDisposable
     {
-        public VisualStyle(VisualStyleType type) { Type = type; }
-        public VisualStyleType Type { get; private set; }
+        public VisualStyle(VisualStyleType type) { }
         public void Dispose() { }
     }
 

@@ -1,6 +1,6 @@
 // Stand-in for AutoCAD's managed API, written from the plug-in's callers: only the members the
 // plug-in uses. Namespace Autodesk.AutoCAD.GraphicsSystem: manager, kernel, device, model and
-// view keep their state (views, drawn objects, camera) and draw nothing.
+// view keep their state (views, camera) and draw nothing.
 using System;
 using System.Collections.Generic;
 using Autodesk.AutoCAD.Geometry;
@@ -36,16 +36,7 @@ namespace Autodesk.AutoCAD.GraphicsSystem
     {
         private readonly List<View> views = new List<View>();
 
-        internal Device(IntPtr hwnd) { WindowHandle = hwnd; }
-
-        /// <summary>The window handle the device was created for.</summary>
-        public IntPtr WindowHandle { get; private set; }
-
-        /// <summary>The views added to the device.</summary>
-        public IList<View> Views { get { return views.AsReadOnly(); } }
-
-        /// <summary>The size last given to OnSize.</summary>
-        public System.Drawing.Size Size { get; private set; }
+        internal Device(IntPtr hwnd) { }
 
         public bool IsDisposed { get; private set; }
 
@@ -60,19 +51,17 @@ namespace Autodesk.AutoCAD.GraphicsSystem
 
         public void EraseAll() { views.Clear(); }
 
-        public void OnSize(System.Drawing.Size size) { Size = size; }
+        public void OnSize(System.Drawing.Size size) { }
 
         public void Dispose() { IsDisposed = true; }
     }
 
     /// <summary>
-    /// A camera (position, target, up vector, field size) and the objects added to it. Dolly
+    /// A camera (position, target, up vector, field size); added objects are not kept. Dolly
     /// takes its vector in view coordinates: x to the right, y up, z towards the viewer.
     /// </summary>
     public class View : IDisposable
     {
-        private readonly List<Drawable> drawables = new List<Drawable>();
-
         public View()
         {
             Position = new Point3d(0, 0, 1);
@@ -81,9 +70,6 @@ namespace Autodesk.AutoCAD.GraphicsSystem
             FieldWidth = 1;
             FieldHeight = 1;
         }
-
-        /// <summary>The objects added to the view.</summary>
-        public IList<Drawable> Drawables { get { return drawables.AsReadOnly(); } }
 
         public Point3d Position { get; private set; }
         public Point3d Target { get; private set; }
@@ -115,12 +101,10 @@ namespace Autodesk.AutoCAD.GraphicsSystem
 
         public bool Add(Drawable drawable, Model model)
         {
-            if (drawable == null) return false;
-            drawables.Add(drawable);
-            return true;
+            return drawable != null;
         }
 
-        public void EraseAll() { drawables.Clear(); }
+        public void EraseAll() { }
 
         public void SetView(Point3d position, Point3d target, Vector3d upVector, double fieldWidth, double fieldHeight)
         {

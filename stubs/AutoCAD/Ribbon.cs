@@ -116,7 +116,6 @@ namespace Autodesk.Windows
 
     public enum RibbonItemSize
     {
-        Standard = 0,
         Large = 1,
     }
 }

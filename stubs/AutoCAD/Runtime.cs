@@ -41,7 +41,6 @@ namespace Autodesk.AutoCAD.Colors
 {
     public enum ColorMethod
     {
-        ByColor = 194,
         ByAci = 195,
     }
 
