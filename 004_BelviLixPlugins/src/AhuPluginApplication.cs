@@ -263,10 +263,9 @@ namespace BelviLix.Plugins
         /// </summary>
         protected void UpdateStatistics(PluginAhu ahu)
         {
-            // Written as comparisons: some of these names share one value.
             var updateAction = ahu.UpdateAction;
             JalvoTor.Action action;
-            if (updateAction == UpdateActions.Replace || updateAction == UpdateActions.REPLACE)
+            if (updateAction == UpdateActions.Replace)
             {
                 action = JalvoTor.Action.Replace_update;
             }
@@ -274,7 +273,7 @@ namespace BelviLix.Plugins
             {
                 action = JalvoTor.Action.Manual_update;
             }
-            else if (updateAction == UpdateActions.UpdateToExisting || updateAction == UpdateActions.UPDATE)
+            else if (updateAction == UpdateActions.UpdateToExisting)
             {
                 action = JalvoTor.Action.Auto_update;
             }
