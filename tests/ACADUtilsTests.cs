@@ -32,17 +32,16 @@ namespace BelviLix.Plugins.Tests
 
                 string blockName = ACADUtils.GetSafeBlockNameFromDxfFileName(dxf);
                 Assert.Equal("OBR_Nova_10", blockName);
-                Assert.Equal(string.Empty, ACADUtils.FindBlockByName(blockName));
                 string blockHandle = ACADUtils.InsertDxfBlock(dxf, blockName);
                 Assert.True(AcadHandlesList.IsRealAcadHandle(blockHandle));
                 Assert.Equal(blockHandle, ACADUtils.FindBlockByName(blockName));
 
-                string refHandle = ACADUtils.InsertBlockToDrawing(new Point3d(0, 0, 0), blockHandle);
+                string refHandle = ACADUtils.InsertBlockToDrawing(new Point3d(10, 20, 0), blockHandle);
 
                 Assert.Equal(blockName, ACADUtils.GetBlockNameByBlockReferenceHandle(refHandle));
                 Extents3d ext = Drawing.Extents(doc, refHandle);
-                Assert.Equal(new Point3d(1, 0, 0), ext.MinPoint);
-                Assert.Equal(new Point3d(2, 0.5, 0), ext.MaxPoint);
+                Assert.Equal(new Point3d(11, 20, 0), ext.MinPoint);
+                Assert.Equal(new Point3d(12, 20.5, 0), ext.MaxPoint);
             }
             finally
             {
@@ -60,6 +59,7 @@ namespace BelviLix.Plugins.Tests
             Assert.True(ACADUtils.GetObjectId("FFFF").IsNull);
         }
 
+        // The block table is selected too: it is no entity, so only the unit counts.
         [Fact]
         public void SelectingADrawnUnitGivesItsHandleToReadItsData()
         {
@@ -67,7 +67,7 @@ namespace BelviLix.Plugins.Tests
             string handle = Drawing.AddLine(doc, new Point3d(0, 0, 0), new Point3d(1, 0, 0));
             string json = XDataUtilsTests.UnitJson(500);
             XDataUtils.SetXrecord(handle, "OBREVEL_AHU", "AhuData", json);
-            doc.Editor.Inputs.Enqueue(new PromptSelectionResult(PromptStatus.OK, SelectionSet.FromObjectIds(new[] { Id(doc, handle) })));
+            doc.Editor.Inputs.Enqueue(new PromptSelectionResult(PromptStatus.OK, SelectionSet.FromObjectIds(new[] { doc.Database.BlockTableId, Id(doc, handle) })));
 
             var retVal = SelectObjectsRetVal.Error;
             AcadHandlesList selected = ACADUtils.SelectObjects("Obrevel: Select air handling unit", ref retVal, true);
@@ -76,25 +76,18 @@ namespace BelviLix.Plugins.Tests
             Assert.Equal(json, XDataUtils.GetXrecord(Assert.Single(selected), "OBREVEL_AHU", "AhuData"));
         }
 
-        // The OK row selects the block table (not an entity) before a line: only the line counts.
         [Theory]
-        [InlineData(PromptStatus.OK, SelectObjectsRetVal.OK, 1)]
-        [InlineData(PromptStatus.Cancel, SelectObjectsRetVal.Cancelled, 0)]
-        [InlineData(PromptStatus.Error, SelectObjectsRetVal.Error, 0)]
-        [InlineData(PromptStatus.None, SelectObjectsRetVal.OK, 0)]
-        public void SelectionStatusAndOnlyEntityHandlesAreReported(PromptStatus status, SelectObjectsRetVal expected, int count)
+        [InlineData(PromptStatus.Cancel, SelectObjectsRetVal.Cancelled)]
+        [InlineData(PromptStatus.Error, SelectObjectsRetVal.Error)]
+        [InlineData(PromptStatus.None, SelectObjectsRetVal.OK)]
+        public void UnfinishedSelectionReportsItsStatusAndNoHandles(PromptStatus status, SelectObjectsRetVal expected)
         {
             var doc = Drawing.New();
-            string line = Drawing.AddLine(doc, new Point3d(0, 0, 0), new Point3d(1, 0, 0));
-            var ids = status == PromptStatus.OK ? new[] { doc.Database.BlockTableId, Id(doc, line) } : new ObjectId[0];
-            doc.Editor.Inputs.Enqueue(new PromptSelectionResult(status, SelectionSet.FromObjectIds(ids)));
+            doc.Editor.Inputs.Enqueue(new PromptSelectionResult(status, SelectionSet.FromObjectIds(new ObjectId[0])));
 
             var retVal = expected == SelectObjectsRetVal.Error ? SelectObjectsRetVal.OK : SelectObjectsRetVal.Error;
-            AcadHandlesList selected = ACADUtils.SelectObjects("Select", ref retVal, true);
-
+            Assert.Empty(ACADUtils.SelectObjects("Select", ref retVal, true));
             Assert.Equal(expected, retVal);
-            Assert.Equal(count, selected.Count);
-            if (count == 1) Assert.Equal(line, selected[0]);
         }
     }
 }

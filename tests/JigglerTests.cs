@@ -104,11 +104,10 @@ namespace BelviLix.Plugins.Tests
         }
 
         // A cancelled prompt that still carries a value, and a failed one: the jig takes nothing
-        // and ends the drag as cancelled.
+        // and ends the drag as cancelled. Only a failed prompt shows that each prompt's own
+        // answer is Cancel, since a cancelled one ends the drag as cancelled anyway.
         [Theory]
         [InlineData(Action.JigglerActionMove, PromptStatus.Cancel)]
-        [InlineData(Action.JigglerActionRotate, PromptStatus.Cancel)]
-        [InlineData(Action.JigglerActionBasePoint, PromptStatus.Cancel)]
         [InlineData(Action.JigglerActionMove, PromptStatus.Error)]
         [InlineData(Action.JigglerActionRotate, PromptStatus.Error)]
         [InlineData(Action.JigglerActionBasePoint, PromptStatus.Error)]

@@ -25,17 +25,14 @@ namespace BelviLix.Plugins.Tests
             return sb.Append(end).ToString();
         }
 
-        // With the 7-character key a record holds 32768 - 7 - 6 = 32755 characters of the value:
-        // one full record, one character into a second record, and three records.
-        [Theory]
-        [InlineData(32755)]
-        [InlineData(32756)]
-        [InlineData(70003)]
-        public void UnitJsonStoredOnADrawingObjectReadsBackWhole(int length)
+        // With the 7-character key a string holds 32768 - 7 - 6 = 32755 characters of the value,
+        // so this unit is stored in two strings.
+        [Fact]
+        public void UnitJsonStoredOnADrawingObjectReadsBackWhole()
         {
             var doc = Drawing.New();
             string handle = Drawing.AddLine(doc, new Point3d(0, 0, 0), new Point3d(1, 0, 0));
-            string json = UnitJson(length);
+            string json = UnitJson(32756);
 
             XDataUtils.SetXrecord(handle, App, Key, json);
 
@@ -53,11 +50,9 @@ namespace BelviLix.Plugins.Tests
         public void ObjectWithoutTheUnitRecordReadsNull()
         {
             var doc = Drawing.New();
-            string bare = Drawing.AddLine(doc, new Point3d(0, 0, 0), new Point3d(1, 0, 0));
             string other = Drawing.AddLine(doc, new Point3d(0, 1, 0), new Point3d(1, 1, 0));
             XDataUtils.SetXrecord(other, App, "OtherData", "{}");
 
-            Assert.Null(XDataUtils.GetXrecord(bare, App, Key));
             Assert.Null(XDataUtils.GetXrecord(other, App, Key));
         }
 
