@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
@@ -13,11 +12,6 @@ namespace BelviLix.Plugins.Tests
     public class ACADUtilsTests
     {
         const string LineDxf = "0\nSECTION\n2\nENTITIES\n0\nLINE\n8\n0\n10\n1.0\n20\n0.0\n30\n0.0\n11\n2.0\n21\n0.5\n31\n0.0\n0\nENDSEC\n0\nEOF\n";
-
-        static ObjectId Id(Document doc, string handle)
-        {
-            return doc.Database.GetObjectId(false, new Handle(Convert.ToInt64(handle, 16)), 0);
-        }
 
         [Fact]
         public void UnitDxfBecomesABlockUnderItsSafeNameAndIsInsertedIntoTheDrawing()
@@ -67,7 +61,7 @@ namespace BelviLix.Plugins.Tests
             string handle = Drawing.AddLine(doc, new Point3d(0, 0, 0), new Point3d(1, 0, 0));
             string json = XDataUtilsTests.UnitJson(500);
             XDataUtils.SetXrecord(handle, "OBREVEL_AHU", "AhuData", json);
-            doc.Editor.Inputs.Enqueue(new PromptSelectionResult(PromptStatus.OK, SelectionSet.FromObjectIds(new[] { doc.Database.BlockTableId, Id(doc, handle) })));
+            doc.Editor.Inputs.Enqueue(new PromptSelectionResult(PromptStatus.OK, SelectionSet.FromObjectIds(new[] { doc.Database.BlockTableId, Drawing.Id(doc, handle) })));
 
             var retVal = SelectObjectsRetVal.Error;
             AcadHandlesList selected = ACADUtils.SelectObjects("Obrevel: Select air handling unit", ref retVal, true);

@@ -36,12 +36,17 @@ namespace BelviLix.Plugins.Tests
             }
         }
 
+        /// <summary>The id of the object with this hex handle.</summary>
+        public static ObjectId Id(Document doc, string handle)
+        {
+            return doc.Database.GetObjectId(false, new Handle(System.Convert.ToInt64(handle, 16)), 0);
+        }
+
         public static Extents3d Extents(Document doc, string handle)
         {
             using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
             {
-                var id = doc.Database.GetObjectId(false, new Handle(System.Convert.ToInt64(handle, 16)), 0);
-                return ((Entity)tr.GetObject(id, OpenMode.ForRead)).GeometricExtents;
+                return ((Entity)tr.GetObject(Id(doc, handle), OpenMode.ForRead)).GeometricExtents;
             }
         }
     }

@@ -39,7 +39,7 @@ namespace BelviLix.Plugins.Tests
             var jig = new Jiggler(Point3d.Origin);
             using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
             {
-                jig.AddEntity((Entity)tr.GetObject(doc.Database.GetObjectId(false, new Handle(Convert.ToInt64(handle, 16)), 0), OpenMode.ForWrite));
+                jig.AddEntity((Entity)tr.GetObject(Drawing.Id(doc, handle), OpenMode.ForWrite));
                 doc.Editor.Inputs.Enqueue(Point(10, 0));
                 doc.Editor.Inputs.Enqueue(new PromptResult(PromptStatus.OK));
                 Assert.Equal(PromptStatus.OK, doc.Editor.Drag(jig).Status);
@@ -90,7 +90,7 @@ namespace BelviLix.Plugins.Tests
             var jig = new Jiggler(Point3d.Origin);
             using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
             {
-                jig.AddEntity((Entity)tr.GetObject(doc.Database.GetObjectId(false, new Handle(Convert.ToInt64(handle, 16)), 0), OpenMode.ForRead));
+                jig.AddEntity((Entity)tr.GetObject(Drawing.Id(doc, handle), OpenMode.ForRead));
                 doc.Editor.Inputs.Enqueue(Point(10, 0));
                 doc.Editor.Inputs.Enqueue(PointKeyword("BasePoint"));
                 Assert.Equal(PromptStatus.Keyword, doc.Editor.Drag(jig).Status);

@@ -39,7 +39,7 @@ namespace BelviLix.Plugins.Tests
             Assert.Equal(json, XDataUtils.GetXrecord(handle, App, Key));
             using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
             {
-                var ent = (Entity)tr.GetObject(doc.Database.GetObjectId(false, new Handle(System.Convert.ToInt64(handle, 16)), 0), OpenMode.ForRead);
+                var ent = (Entity)tr.GetObject(Drawing.Id(doc, handle), OpenMode.ForRead);
                 var dict = (DBDictionary)tr.GetObject(ent.ExtensionDictionary, OpenMode.ForRead);
                 var strings = ((Xrecord)tr.GetObject(dict.GetAt(Key), OpenMode.ForRead)).Data.AsArray().Select(v => (string)v.Value).ToList();
                 Assert.All(strings, s => Assert.True(s.Length < 32768, "a stored string holds " + s.Length + " characters"));
