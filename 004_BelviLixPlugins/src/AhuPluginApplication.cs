@@ -144,7 +144,7 @@ namespace BelviLix.Plugins
                 }
 
                 string projectFolder = Path.GetDirectoryName(projectFileName);
-                string tempFolder = Path.GetTempPath() + customerData.ApplicationName;
+                string tempFolder = customerData.GetApplicationTempFolder();
                 Directory.CreateDirectory(tempFolder);
 
                 foreach (var ahu in project.Ahus)

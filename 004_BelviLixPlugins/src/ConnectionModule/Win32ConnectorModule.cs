@@ -50,7 +50,7 @@ namespace BelviLix.Plugins.ConnectionModule
             byte[] written;
             try
             {
-                string folder = Path.GetTempPath() + customerData.ApplicationName;
+                string folder = customerData.GetApplicationTempFolder();
                 Directory.CreateDirectory(folder);
                 xmlFileName = Path.Combine(folder, dimensioningProgramName + ".xml");
 

@@ -91,6 +91,14 @@ namespace BelviLix.Plugins.Models
         }
 
         /// <summary>
+        /// The application's folder under the temp folder: the DXF files and the exchange file.
+        /// </summary>
+        public string GetApplicationTempFolder()
+        {
+            return Path.GetTempPath() + ApplicationName;
+        }
+
+        /// <summary>
         /// Deletes the files in the temp folder of the application. Files in use are left.
         /// </summary>
         public void ApplicationTempFilesClear()
@@ -99,7 +107,7 @@ namespace BelviLix.Plugins.Models
             {
                 return;
             }
-            string tempPath = Path.GetTempPath() + ApplicationName;
+            string tempPath = GetApplicationTempFolder();
             if (!Directory.Exists(tempPath))
             {
                 return;
