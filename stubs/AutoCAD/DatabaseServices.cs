@@ -535,8 +535,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Handle Handle { get { return new Handle(handle); } }
         public ObjectId ExtensionDictionary { get { return extensionDictionary; } }
 
+        /// <summary>Throws when the object is already open for write, as AutoCAD does.</summary>
         public void UpgradeOpen()
         {
+            if (openMode == OpenMode.ForWrite)
+                throw new InvalidOperationException("The object is already open for write.");
             if (database != null)
             {
                 var top = database.TransactionManager.TopTransaction;

@@ -45,22 +45,22 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
                             // data can name it, so it is registered first.
                             AddRegAppTableRecord(tr, doc.Database, AppName);
                             ResultBuffer oRb = new ResultBuffer(new TypedValue((int)DxfCode.ExtendedDataRegAppName, AppName));
-                            // Chunk size is 32768 less the name, less the two quotes, less four
-                            // characters kept for the ':', '=' and index digits. With a name of
-                            // "Data", max is 32758.
-                            int max = 32768 - StringName.Length - 2 - 4;
+                            // An extended data string holds at most 255 characters, so the chunk
+                            // size is 255 less the name, less the two quotes, less four characters
+                            // kept for the ':', '=' and index digits. With a name of "Data", max is
+                            // 245.
+                            int max = 255 - StringName.Length - 2 - 4;
 
                             // This is one more than the number of chunks, because the loop below
-                            // starts at 1. With max 32758, a value of 70000 characters gives 2
-                            // full chunks plus a remainder, so 3 chunks and nOfXRecords = 4. An
+                            // starts at 1. With max 245, a value of 600 characters gives 2 full
+                            // chunks plus a remainder, so 3 chunks and nOfXRecords = 4. An
                             // empty value gives 1, so no chunk is written and only the application
                             // name is stored.
                             int nOfXRecords = 1 + ((StringValue.Length % max == 0) ? StringValue.Length / max : (StringValue.Length / max) + 1);
                             for (int i = 1; i < nOfXRecords; i++)
                             {
-                                // The last chunk takes only what remains. In the 70000 example,
-                                // chunk 3 covers characters 65516 to 69999, which is 4484
-                                // characters.
+                                // The last chunk takes only what remains. In the 600 example,
+                                // chunk 3 covers characters 490 to 599, which is 110 characters.
                                 oRb.Add(new TypedValue((int)DxfCode.ExtendedDataAsciiString, String.Format("{0}:{1}=\"{2}\"", StringName, i, StringValue.Substring((i - 1) * max, (i * max) < StringValue.Length ? max : StringValue.Length - ((i - 1) * max)))));
                             }
                             using (oRb)
@@ -72,14 +72,14 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
                         catch (Exception ex)
                         {
                             tr.Abort();
-                            new System.ApplicationException(ex.ToString());
+                            throw new System.ApplicationException(ex.ToString());
                         }
                     }
                 }
             }
             catch (Exception ex)
             {
-                new System.ApplicationException(ex.ToString());
+                throw new System.ApplicationException(ex.ToString());
             }
         }
 
@@ -184,7 +184,8 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
                                     // The entity was opened for read, so it must be upgraded
                                     // before XData can be assigned.
                                     ent1.UpgradeOpen();
-                                    ent1.XData = new ResultBuffer(new TypedValue[] { new TypedValue((int)DxfCode.ExtendedDataRegAppName, AppName) });
+                                    using (ResultBuffer rb2 = new ResultBuffer(new TypedValue[] { new TypedValue((int)DxfCode.ExtendedDataRegAppName, AppName) }))
+                                        ent1.XData = rb2;
 
                                     rb1.Dispose();
                                     // Commit happens only when data existed. Otherwise the
@@ -196,14 +197,14 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
                         catch (Exception ex)
                         {
                             tr.Abort();
-                            new System.ApplicationException(ex.ToString());
+                            throw new System.ApplicationException(ex.ToString());
                         }
                     }
                 }
             }
             catch (Exception ex)
             {
-                new System.ApplicationException(ex.ToString());
+                throw new System.ApplicationException(ex.ToString());
             }
         }
 
@@ -242,12 +243,12 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
                 using (Transaction tr = db.TransactionManager.StartTransaction())
                 {
                     Handle h = new Handle(Convert.ToInt64(objectHandle, 16));
-                    Entity duckIdCadObject = (Entity)tr.GetObject(doc.Database.GetObjectId(false, h, 0), OpenMode.ForWrite);
+                    Entity duckIdCadObject = (Entity)tr.GetObject(doc.Database.GetObjectId(false, h, 0), OpenMode.ForRead);
                     AddRegAppTableRecord(tr, doc.Database, appName);
                     ResultBuffer oRb = new ResultBuffer(new TypedValue((int)DxfCode.ExtendedDataAsciiString, appName));
-                    // Same chunk size rule as SetXData: 32768 less the key length, less 6.
+                    // Chunk size: 32768 less the key length, less 6.
                     int max = 32768 - key.Length - 2 - 4;
-                    int nOfXRecords = 1 + ((key.Length % max == 0) ? stringValue.Length / max : (stringValue.Length / max) + 1);
+                    int nOfXRecords = 1 + ((stringValue.Length % max == 0) ? stringValue.Length / max : (stringValue.Length / max) + 1);
                     for (int i = 1; i < nOfXRecords; i++)
                     {
                         oRb.Add(new TypedValue((int)DxfCode.ExtendedDataAsciiString, String.Format("{0}:{1}=\"{2}\"", key, i, stringValue.Substring((i - 1) * max, (i * max) < stringValue.Length ? max : stringValue.Length - ((i - 1) * max)))));
