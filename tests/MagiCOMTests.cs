@@ -1,3 +1,4 @@
+using System;
 using BelviLix.Plugins.AutoCAD.BL.Utils;
 using Xunit;
 
@@ -13,6 +14,14 @@ namespace BelviLix.Plugins.Tests
 
             Assert.False(first.IsBelviLixLoaded(20130400));
             Assert.NotSame(first, MagiComUtils.GetMagiComUtilsInstance());
+        }
+
+        [Fact]
+        public void WithoutBelviLixAnAttributeReadFailsAsNotLoaded()
+        {
+            var ex = Assert.Throws<ApplicationException>(() => MagiComUtils.GetMagiComUtilsInstance().GetPartAttribute<string>("2A0", "/part/usercode"));
+
+            Assert.Equal("BelviLix is not loaded", ex.Message);
         }
 
         [Theory]

@@ -43,9 +43,9 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
                     mMc = null;
                 }
             }
-            // Runs outside the lock. It only records the "not loaded" text in mCallTrackerStr when
-            // attaching failed.
-            CheckLoaded();
+            // Runs outside the lock. When attaching failed it records the "not loaded" text in
+            // mCallTrackerStr; its exception is for the wrappers, so construction still succeeds.
+            try { CheckLoaded(); } catch (ApplicationException) { }
         }
 		//--------------------------------------------------
 		//Constructors and finalizer END
@@ -115,9 +115,9 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
             if (!IsLoaded())
             {
                 // This text is what GetLastCallString returns while no automation instance is
-                // attached.
+                // attached; a wrapper called then throws with it instead of calling the server.
                 mCallTrackerStr = "BelviLix is not loaded";
-                new ApplicationException(mCallTrackerStr);
+                throw new ApplicationException(mCallTrackerStr);
             }
         }
 

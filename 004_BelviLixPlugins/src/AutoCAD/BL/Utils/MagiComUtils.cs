@@ -90,7 +90,8 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
         {
             int result = -1;
             // Points and vectors go through the three-double call so each coordinate arrives as a
-            // number; every other type is sent as its ToString() text.
+            // number; every other type is sent as its invariant-culture text, the form that
+            // GetPartAttribute reads back.
             if (_value is System.Windows.Media.Media3D.Point3D)
             {
                 System.Windows.Media.Media3D.Point3D p = (System.Windows.Media.Media3D.Point3D)(object)_value;
@@ -103,7 +104,7 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
             }
             else
             {
-                result = mc.SetPartAtt(_handle, _name, _value.ToString());
+                result = mc.SetPartAtt(_handle, _name, Convert.ToString(_value, System.Globalization.CultureInfo.InvariantCulture));
             }
 
             return result;
@@ -163,10 +164,10 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
         public int BinVariableSetData(int ivar, string filename)
         {
             // The file is read through the stream overload and closed once the copy returns.
-            FileStream input_stream = File.OpenRead(filename);
-            int result = BinVariableSetData(ivar, input_stream);
-            input_stream.Close();
-            return result;
+            using (FileStream input_stream = File.OpenRead(filename))
+            {
+                return BinVariableSetData(ivar, input_stream);
+            }
         }
 
         public int BinVariableFree(int ivar)
@@ -501,7 +502,7 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
             // Connections are written last, after all property elements, inside the root element.
             if (Connections == null || WriteConnectionStubConnections(ref xmlw, ref Connections) == 0)
             {
-                ApplicationException ae = new ApplicationException("CreateConnectionStub: There are no connections.");
+                throw new ApplicationException("CreateConnectionStub: There are no connections.");
             }
 
             // Closes the root element opened at the top; Flush and Close must follow before outBuf
@@ -628,9 +629,10 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
         public void SetGeometryForCustomObject_QModel(string PartHandle, string FileName, string QModelParams)
         {
             // The file is streamed through the overload above and closed after the slot is freed.
-            FileStream QModelStream = File.OpenRead(FileName);
-            SetGeometryForCustomObject_QModel(PartHandle, QModelStream, QModelParams);
-            QModelStream.Close();
+            using (FileStream QModelStream = File.OpenRead(FileName))
+            {
+                SetGeometryForCustomObject_QModel(PartHandle, QModelStream, QModelParams);
+            }
         }
 
         /**
@@ -929,7 +931,7 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
             if(LDCoefficient != 0.0) // 0.0 cannot be clamped, so compare here
             {
                 xmlw.WriteStartElement("Bend");
-                xmlw.WriteElementString("LDCoefficient", LDCoefficient.ToString());
+                xmlw.WriteElementString("LDCoefficient", TypeConversion.NPVtoString(LDCoefficient));
                 xmlw.WriteEndElement();
             }
 
@@ -1061,7 +1063,7 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
             if(LDCoefficient != 0.0) // 0.0 cannot be clamped, so compare here
             {
                 xmlw.WriteStartElement("Bend");
-                xmlw.WriteElementString("LDCoefficient", LDCoefficient.ToString());
+                xmlw.WriteElementString("LDCoefficient", TypeConversion.NPVtoString(LDCoefficient));
                 xmlw.WriteEndElement();
             }
 
@@ -1400,12 +1402,12 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
         {
             StringBuilder outBuf = new StringBuilder();
             XmlWriter xmlw = XmlWriter.Create(outBuf);
-            string px1 = x1.ToString ();
-            string py1 = y1.ToString ();
-            string pz1 = z1.ToString ();
-            string px2 = x2.ToString ();
-            string py2 = y2.ToString ();
-            string pz2 = z2.ToString ();
+            string px1 = TypeConversion.NPVtoString(x1);
+            string py1 = TypeConversion.NPVtoString(y1);
+            string pz1 = TypeConversion.NPVtoString(z1);
+            string px2 = TypeConversion.NPVtoString(x2);
+            string py2 = TypeConversion.NPVtoString(y2);
+            string pz2 = TypeConversion.NPVtoString(z2);
 
             xmlw.WriteStartElement("SelectPart");
 
@@ -1496,7 +1498,7 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
         public void DisablePagiCADProjectFileAccessChecks()
         {
             // The empty handle sets a drawing-level flag.
-            SetPartAttribute("", "/dwg/flag/noPrjFileAccessCheck", 0);
+            SetPartAttribute("", "/dwg/flag/noPrjFileAccessCheck", 1);
         }
 
         /**
@@ -1524,7 +1526,7 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
                 result = BinVariableSetData(ivar_qbase, qbase_stream);
                 if (result != 0)
                 {
-                    ArgumentException ae = new ArgumentException("Can't set qbase_stream data to binary variable " + GetLastCallString());
+                    throw new ArgumentException("Can't set qbase_stream data to binary variable " + GetLastCallString());
                 }
             }
 
@@ -1534,7 +1536,7 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
                 result = BinVariableSetData(ivar_symbol_gm_model, symbol_gm_model_stream);
                 if (result != 0)
                 {
-                    ArgumentException ae = new ArgumentException("Can't set symbol_gm_model_stream data to binary variable " + GetLastCallString());
+                    throw new ArgumentException("Can't set symbol_gm_model_stream data to binary variable " + GetLastCallString());
                 }
             }
 
@@ -1703,7 +1705,7 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
                 result = BinVariableSetData(ivar_qbase, qbase_stream);
                 if (result != 0)
                 {
-                    ArgumentException ae = new ArgumentException("Can't set qbase_stream data to binary variable " + GetLastCallString());
+                    throw new ArgumentException("Can't set qbase_stream data to binary variable " + GetLastCallString());
                 }
             }
 
@@ -1984,7 +1986,7 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
                     continue;
                 }
 
-                if (string.IsNullOrEmpty(Manufacturer))
+                if (!string.IsNullOrEmpty(Manufacturer))
                 {
                     if (GetPartAttribute<string>("", "/Project/QPDClass[" + ClassName + "]/Part[" + part_index + "]/manufacturer") != Manufacturer)
                     {
@@ -1992,16 +1994,23 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
                     }
                 }
 
-                if (string.IsNullOrEmpty(ProductSizeKey))
+                if (!string.IsNullOrEmpty(ProductSizeKey))
                 {
                     int sizes_count = GetPartAttribute<int>("", "Count(/Project/QPDClass[" + ClassName + "]/Part[" + part_index + "]/Size)", 0);
 
+                    // A part without sizes passes; a part with sizes needs one that matches.
+                    bool size_matches = sizes_count == 0;
                     for (int size_index = 0; size_index < sizes_count; ++size_index)
                     {
                         if(GetPartAttribute<string>("", "/Project/QPDClass[" + ClassName + "]/Part[" + part_index + "]/Size[" + size_index + "]/ProductKey") != ProductSizeKey)
                         {
                             continue;
                         }
+                        size_matches = true;
+                    }
+                    if (!size_matches)
+                    {
+                        continue;
                     }
                 }                 
 
