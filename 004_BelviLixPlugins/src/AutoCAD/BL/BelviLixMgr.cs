@@ -136,6 +136,7 @@ namespace BelviLix.Plugins.AutoCAD.BL
                                             if (viewOnly)
                                             {
                                                 resultAhus.Add(((BelviLixAhu)secondAhu));
+                                                resultAhus.Add(belvilixAhu);
                                                 return resultAhus;
                                             }
                                             throw ex;

@@ -525,13 +525,12 @@ namespace BelviLix.Plugins.Models.AHU
                             connectionList.Add(newConnection);
                             connection.Handle = newConnection;
 
-                            // Airflow limits apply only to the supply and extract sides. They are
-                            // set on the group's first connection, once per connection in the
-                            // group.
+                            // Airflow limits apply only to the supply and extract sides. Each
+                            // connection sets them on its own stub.
                             if (mainConnection.SystemType != "outdoor"
                                 && mainConnection.SystemType != "exhaust")
                             {
-                                mainConnection.SetAirFlowLimits();
+                                connection.SetAirFlowLimits();
                             }
                         }
                         continue;
@@ -574,11 +573,9 @@ namespace BelviLix.Plugins.Models.AHU
                         }
 
                         connectionList.Add(newConnection);
-                        // Only the first two connections get the stub handle. This needs at least
-                        // two connections, which the NBranch condition guarantees. Any further
-                        // connections in the group are left without a handle.
-                        tempConnectionList[0].Handle = newConnection;
-                        tempConnectionList[1].Handle = newConnection;
+                        // Every connection of the group gets the shared stub handle.
+                        foreach (BelviLixAhuConnection connection in tempConnectionList)
+                            connection.Handle = newConnection;
                         continue;
                     }
 

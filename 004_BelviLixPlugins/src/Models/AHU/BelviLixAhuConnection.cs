@@ -21,7 +21,7 @@ namespace BelviLix.Plugins.Models.AHU
             this.SystemID = magiComUtils.GetPartAttribute<string>(this.Handle, "/part/system/id");
 
             // Error logging is switched off while reading flow attributes that may be missing; the
-            // old value is restored at the end. The exception thrown below leaves it switched off.
+            // old value is restored at the end, and before the exception thrown below.
             bool logErrors = magiComUtils.LogErrors;
             magiComUtils.LogErrors = false;
 
@@ -44,6 +44,7 @@ namespace BelviLix.Plugins.Models.AHU
                         catch (Exception ex)
                         {
                             qv = 0;
+                            magiComUtils.LogErrors = logErrors;
                             // A flow string that cannot be parsed stops the whole load with this
                             // exception, so Qv_ls and Dp_Pa are not updated.
                             throw new ApplicationException("The selected unit is connected to ductwork which is not calculated or ductwork's calculated pressure drop is zero.");

@@ -18,7 +18,10 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
         private static Boolean mTrackPoint = false;
         private static Point3d mTrackedPoint = new Point3d();
 
-        public static System.Windows.Media.Media3D.Point3D AcquirePoint(string text)
+        /// <summary>
+        /// Null when the prompt is cancelled or fails.
+        /// </summary>
+        public static System.Windows.Media.Media3D.Point3D? AcquirePoint(string text)
         {
             try
             {
@@ -26,17 +29,16 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
                 PromptPointOptions promptPointOptions = new PromptPointOptions("");
                 promptPointOptions.Message = "\n" + text;
                 PromptPointResult result = acaddoc.Editor.GetPoint(promptPointOptions);
-                // When the prompt is cancelled, the value of the result is still converted and
-                // returned, so callers cannot tell a cancel apart from a picked point.
                 var value = result.Value;
-                return new System.Windows.Media.Media3D.Point3D(result.Value.X, result.Value.Y, result.Value.Z);
+                if (result.Status == PromptStatus.OK)
+                    return new System.Windows.Media.Media3D.Point3D(result.Value.X, result.Value.Y, result.Value.Z);
             }
             catch (System.Exception ex)
             {
                 var exx = new ApplicationException(ex.Message);
             }
 
-            return new System.Windows.Media.Media3D.Point3D(0, 0, 0);
+            return null;
         }
 
         /// <summary>
@@ -325,8 +327,6 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
                     {
                         try
                         {
-                            doc.LockDocument();
-
                             // Open Block table for read
                             BlockTable bt;
                             bt = tr.GetObject(doc.Database.BlockTableId, OpenMode.ForRead) as BlockTable;
@@ -598,8 +598,8 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
 
         /// <summary>
         /// Nested block references created by the explode are caught through ObjectAppended and
-        /// exploded recursively in the same transaction. The result is flattened to plain entities.
-        /// Each level erases its own reference only when erase is true.
+        /// exploded recursively in the same transaction. The result is flattened to plain entities:
+        /// the nested references are always erased, the original one only when erase is true.
         /// </summary>
         public static void ExplodeBlock(Transaction tr, Database db, ObjectId id, Boolean erase)
         {
@@ -627,7 +627,7 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
             db.ObjectAppended -= handler;
             // now recursively explode any added block references
             foreach (ObjectId nestedId in toExplode)
-                ExplodeBlock(tr, db, nestedId, erase);
+                ExplodeBlock(tr, db, nestedId, true);
 
             // The nested ids have already been processed, so clearing the collection only releases
             // them.
@@ -659,7 +659,6 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
                     {
                         try
                         {
-                            document.LockDocument();
                             // The cast requires the handle to name an Entity. Any other object, or
                             // an unknown handle, ends in the catch and the transaction is aborted.
                             Entity entity = (Entity)tr.GetObject(id, OpenMode.ForWrite);
@@ -995,9 +994,10 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
             Autodesk.AutoCAD.Geometry.Vector2d vector2 = new Autodesk.AutoCAD.Geometry.Vector2d(angleTo.X, angleTo.Y);
             Autodesk.AutoCAD.Geometry.Vector2d vector3 = new Autodesk.AutoCAD.Geometry.Vector2d(rotateByAngle.X, rotateByAngle.Y);
 
-            // The angle between the first two vectors is taken in XY only, and the point's XY is
-            // turned by it. Z is kept as it was.
+            // The signed angle from the first vector to the second is taken in XY only, and the
+            // point's XY is turned by it. Z is kept as it was.
             double angle = vector1.GetAngleTo(vector2);
+            if (vector1.X * vector2.Y - vector1.Y * vector2.X < 0) angle = -angle;
 
             vector3 = vector3.RotateBy(angle);
 

@@ -277,7 +277,7 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
             // then mapped from device into view space. For example, a 5-pixel drag to the right
             // gives (-50, 0, 0) before mapping.
             Vector3d move1 = new Vector3d(-(location.X - mStartPoint.X), (location.Y - mStartPoint.Y), 0.0) * 10;
-            move1.TransformBy(mpView.ViewingMatrix * mpView.WorldToDeviceMatrix.Inverse());
+            move1 = move1.TransformBy(mpView.ViewingMatrix * mpView.WorldToDeviceMatrix.Inverse());
             mpView.Dolly(move1);            
             return location;
         }

@@ -61,7 +61,7 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
 
                             if (restartTransaction == true)
                             {
-
+                                if (trans != null) trans.Dispose();
                                 trans = db.TransactionManager.StartTransaction();
                                 myJigger.ClearEntities();
 
@@ -139,8 +139,10 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
                             trans.Abort();
                             result = JigglingResult.JigglingResultCancelled;
                             MessageBox.Show(e.Message);
+                            break;
                         }
                     } while (!myJigger.IsPositionSelected || !myJigger.IsRotationSelected);
+                    if (trans != null) trans.Dispose();
                 }
             }
             catch (Exception e)
@@ -163,6 +165,7 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
                 Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
                 if (!cancelCalled)
                 {
+                    cancelCalled = true;
                     doc.SendStringToExecute("\x1b\x1b",false,false,false );
                 }
             }
