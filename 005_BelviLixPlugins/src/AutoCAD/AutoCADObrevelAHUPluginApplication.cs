@@ -58,9 +58,18 @@ namespace BelviLix.Plugins.AutoCAD
                     // keeps the CUIX from being reloaded on each one.
                     if (!cuixLoaded)
                     {
-                        LoadCuix();
-                        // Set only after LoadCuix returns; if the file is missing, LoadCuix throws
-                        // and the next ribbon item tries again.
+                        // A missing or failing menu file is shown here, not thrown into the
+                        // ribbon's event.
+                        try
+                        {
+                            LoadCuix();
+                        }
+                        catch (System.Exception ex)
+                        {
+                            base.ShowException(ex, base.PluginName);
+                        }
+                        // Set whether or not LoadCuix succeeded, so a failure is shown once and
+                        // not again for every later ribbon item.
                         cuixLoaded = true;
                     }
                 };
@@ -83,7 +92,10 @@ namespace BelviLix.Plugins.AutoCAD
                     // UpdateRibbon again adds no duplicate buttons.
                     CustomerData.Commands.ForEach(c => AddPluginButton(splitButton.Items, c));
                 }
-                catch { } // do nothing
+                catch (System.Exception ex)
+                {
+                    base.ShowException(ex, base.PluginName);
+                }
             }
         }
 
@@ -252,9 +264,8 @@ namespace BelviLix.Plugins.AutoCAD
                     
                     ahu.RemoveChildren(true);
 
-                    // Only the first unit's action is read here, so a Remove on that unit deletes
-                    // every original unit in the loop.
-                    if (projectOut.Ahus[0].UpdateAction == UpdateActions.Remove) //Remove
+                    // Each drawn unit is removed when its own pair is marked Remove.
+                    if (matchingAhu.UpdateAction == UpdateActions.Remove) //Remove
                     {
                         ahu.Remove();
                     }
@@ -671,7 +682,7 @@ namespace BelviLix.Plugins.AutoCAD
                 try
                 {
                     // If loading fails, the group is unloaded once and loaded again; if the retry
-                    // also fails, the error is ignored.
+                    // also fails, the error is passed on.
                     Autodesk.AutoCAD.ApplicationServices.Application.LoadPartialMenu(cuixPath);
                 }
                 catch (System.Exception)
@@ -680,8 +691,9 @@ namespace BelviLix.Plugins.AutoCAD
                     Autodesk.AutoCAD.ApplicationServices.Application.LoadPartialMenu(cuixPath);
                 }
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
+                throw new ApplicationException("Could not load the menu file: " + cuixPath, ex);
             }
         }
 

@@ -26,8 +26,8 @@ namespace BelviLix.Plugins.ViewModels
             // window even before the control is hosted.
             GraphicsPreviewControl.Size = new System.Drawing.Size(100, 100);
             graphicsPreview = new GraphicsSystemPreview();
-            // Captured once; UpdatePreview reads the current space from this document but locks
-            // and transacts on whichever document is active at that time.
+            // Captured once for the preview; UpdatePreview locks, transacts on and reads the current
+            // space of whichever document is active at that time.
             document = ACAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             graphicsPreview.Init(document, GraphicsPreviewControl.Handle);
             GraphicsPreviewControl.SetGSPreview(graphicsPreview);
@@ -120,7 +120,7 @@ namespace BelviLix.Plugins.ViewModels
                     using (var transaction = acDoc.TransactionManager.StartTransaction())
                     {
                         // Opened for write because the arrows are appended to the current space.
-                        ACAD.DatabaseServices.DBObject dbObject = transaction.GetObject(document.Database.CurrentSpaceId, ACAD.DatabaseServices.OpenMode.ForWrite);
+                        ACAD.DatabaseServices.DBObject dbObject = transaction.GetObject(acDoc.Database.CurrentSpaceId, ACAD.DatabaseServices.OpenMode.ForWrite);
                         ACAD.DatabaseServices.BlockTableRecord currSpaceBlTabRec = dbObject as ACAD.DatabaseServices.BlockTableRecord;
 
                         ACAD.DatabaseServices.Entity blockRefDataSourceClone = null;
@@ -221,11 +221,6 @@ namespace BelviLix.Plugins.ViewModels
                                     blockRefDataSourceClone = objBlockRef;                                    
                                     graphicsPreview.AddEntity(blockRefDataSourceClone);
                                     createdEntities.Add(blockRefDataSourceClone);
-                                    graphicsPreview.AddEntity(blockRefDataSourceClone);
-
-                                    // Handle now holds the block definition's handle (BlockId),
-                                    // not the reference's.
-                                    ahu_.Handle = objBlockRef.BlockId.Handle.ToString();
                                 }
                             }
                         }
@@ -235,14 +230,16 @@ namespace BelviLix.Plugins.ViewModels
                         if (blockRefDataSourceClone != null && currSpaceBlTabRec != null)
                         {
                             List<ACAD.DatabaseServices.Entity> arrowEntityList = CreateAirflowArrows(blockTransformation,
-                                ahu_.CustomerData.SupplySystemColor, ahu_.CustomerData.OutdoorSystemColor, ahu_.CustomerData.ExtractSystemColor, ahu_.CustomerData.ExhaustSystemColor);
+                                ahu_.CustomerData?.SupplySystemColor, ahu_.CustomerData?.OutdoorSystemColor, ahu_.CustomerData?.ExtractSystemColor, ahu_.CustomerData?.ExhaustSystemColor);
 
                             foreach (ACAD.DatabaseServices.Entity atrow in arrowEntityList)
                             {
                                 createdEntities.Add(atrow);
-                                // Appended arrows are committed with the transaction, so they stay
-                                // in the drawing's current space.
+                                // The arrows are added to the transaction, so the dialog's
+                                // transaction, which is aborted afterwards, takes them out of the
+                                // drawing again.
                                 currSpaceBlTabRec.AppendEntity(atrow);
+                                transaction.AddNewlyCreatedDBObject(atrow, true);
                                 graphicsPreview.AddEntity(atrow);
                             }
 

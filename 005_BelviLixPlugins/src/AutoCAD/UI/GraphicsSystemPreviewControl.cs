@@ -108,10 +108,12 @@ namespace BelviLix.Plugins.AutoCAD.UI
         #region Disposing        
         protected override void Dispose(bool disposing)
         {            
-            // Disposes the attached preview whatever the disposing flag says.
-            if (graphicsPreview != null)
+            // The attached preview is disposed once, and only from Dispose, never from the
+            // finalizer.
+            if (disposing && graphicsPreview != null)
             {
                 graphicsPreview.Dispose();
+                graphicsPreview = null;
             }
             base.Dispose(disposing);
         }        
