@@ -281,9 +281,8 @@ namespace BelviLix.Plugins.AutoCAD
                     }
 
                     oldAhu.RemoveChildren(true);
-                    // Checks only the first output unit's action for every original unit, so one
-                    // Add removes all originals.
-                    if (projectOut.Ahus[0].UpdateAction == UpdateActions.Add)
+                    // Each original unit is removed when its own pair is marked Add.
+                    if (selectedAhu.UpdateAction == UpdateActions.Add)
                     {
                         oldAhu.Remove();
                     }

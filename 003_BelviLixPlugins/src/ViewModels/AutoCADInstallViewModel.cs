@@ -257,7 +257,6 @@ namespace BelviLix.Plugins.ViewModels
                 // Entities created here are tracked in createdEntities.
                 createdEntities.Add(entity);
 
-                graphicsPreview.AddEntity(entity);
                 // Storing the handle and the flag makes later updates reuse this block rather than
                 // insert it again.
                 autocadAHU.Handle = block.BlockId.Handle.ToString();
@@ -268,13 +267,13 @@ namespace BelviLix.Plugins.ViewModels
             // in the case we have any entity and space, to preview 
             if (entity != null && acBlkTblRec != null)
             {
-              // CustomerData is dereferenced here without a null check, unlike the block branch
-              // above.
-              List<Entity> aeList = CreateAirflowArrows(block_m, autocadAHU.CustomerData.SupplySystemColor, autocadAHU.CustomerData.OutdoorSystemColor, autocadAHU.CustomerData.ExtractSystemColor, autocadAHU.CustomerData.ExhaustSystemColor);
+              // Without CustomerData the arrows keep the default system colours.
+              List<Entity> aeList = CreateAirflowArrows(block_m, autocadAHU.CustomerData?.SupplySystemColor, autocadAHU.CustomerData?.OutdoorSystemColor, autocadAHU.CustomerData?.ExtractSystemColor, autocadAHU.CustomerData?.ExhaustSystemColor);
               foreach (Entity arrow in aeList)
               {
                 createdEntities.Add(arrow);
                 acBlkTblRec.AppendEntity(arrow);
+                tr.AddNewlyCreatedDBObject(arrow, true);
                 graphicsPreview.AddEntity(arrow);
               }
 
