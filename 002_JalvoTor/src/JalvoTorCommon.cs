@@ -52,7 +52,7 @@ namespace JalvoTor
         [MarshalAs(UnmanagedType.BStr)]
         public string PlatformVersion;
 
-        [MarshalAs(UnmanagedType.BStr)]
+        [MarshalAs(UnmanagedType.I4)]
         public Action Action;
     }
 }
