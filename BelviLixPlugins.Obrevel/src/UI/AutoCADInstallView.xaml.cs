@@ -4,7 +4,7 @@ using System.Windows;
 namespace BelviLix.Plugins.UI
 {
     /// <summary>
-    /// Interaction logic for ObrevelAutoCADInstallView.xaml
+    /// Interaction logic for AutoCADInstallView.xaml
     /// </summary>
     public partial class AutoCADInstallView : Window
     {
