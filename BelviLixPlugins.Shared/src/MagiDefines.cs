@@ -8,20 +8,15 @@ namespace BelviLix.Plugins
     public static class MagiDefines
     {
         /// <summary>
-        /// The BelviLix system type ID, as read from /Part/System/Type/ID. Two spellings are in
-        /// use for the air systems; each pair names the same ID.
+        /// The BelviLix system type ID, as read from /Part/System/Type/ID.
         /// </summary>
         public enum EWA_SystemType
         {
             Undefined = -1,
-            Supply = 1,
-            SUPPLY = Supply,
-            Extract = 2,
-            EXTRACT = Extract,
-            OutdoorAir = 3,
-            OUTDOOR = OutdoorAir,
-            Exhaust = 4,
-            EXHAUST = Exhaust,
+            SUPPLY = 1,
+            EXTRACT = 2,
+            OUTDOOR = 3,
+            EXHAUST = 4,
             EWA_PipeSystemType_Heating = 5,
             EWA_PipeSystemType_Water = 6
         }

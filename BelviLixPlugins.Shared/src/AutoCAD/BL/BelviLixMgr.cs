@@ -304,7 +304,7 @@ namespace BelviLix.Plugins.AutoCAD.BL
                             switch (systemTypeId)
                             {
                                 //data supply 
-                                case MagiDefines.EWA_SystemType.Supply:
+                                case MagiDefines.EWA_SystemType.SUPPLY:
                                     // This continue moves on to the next selected handle, so a
                                     // second supply connector never replaces the first.
                                     if (supplyFound)
@@ -326,7 +326,7 @@ namespace BelviLix.Plugins.AutoCAD.BL
                                     supplyFound = true;
                                     break;
                                 //data outdoor 
-                                case MagiDefines.EWA_SystemType.OutdoorAir:
+                                case MagiDefines.EWA_SystemType.OUTDOOR:
                                     if (outdoorFound)
                                         continue;
                                     outdoorSystemID = systemID;
@@ -342,7 +342,7 @@ namespace BelviLix.Plugins.AutoCAD.BL
                                     outdoorFound = true;
                                     break;
                                 //data extract 
-                                case MagiDefines.EWA_SystemType.Extract:
+                                case MagiDefines.EWA_SystemType.EXTRACT:
                                     if (extractFound)
                                         continue;
                                     extractSystemID = systemID;
@@ -358,7 +358,7 @@ namespace BelviLix.Plugins.AutoCAD.BL
                                     extractFound = true;
                                     break;
                                 //data exhaust 
-                                case MagiDefines.EWA_SystemType.Exhaust:
+                                case MagiDefines.EWA_SystemType.EXHAUST:
                                     if (exhaustFound)
                                         continue;
                                     exhaustSystemID = systemID;

@@ -225,7 +225,7 @@ namespace BelviLix.Plugins.Models.AHU
                 this.CustomerData.XRecordVariableName, jsonData);
             JigglerUtils.JigglingResult jigResult = JigglerUtils.Jigg(
                 new AcadHandlesList(handle), new Media.Media3D.Point3D(0, 0, 0));
-            if (jigResult == JigglerUtils.JigglingResult.OK)
+            if (jigResult == JigglerUtils.JigglingResult.JigglingResultOk)
                 return true;
             return false;
         }
@@ -346,7 +346,7 @@ namespace BelviLix.Plugins.Models.AHU
             newAutocadAhu.InstallationHeight_mm = Position.Z;
             if (this.Remove())
             {
-                newAutocadAhu.UpdateAction = UpdateActions.REPLACE;
+                newAutocadAhu.UpdateAction = UpdateActions.Replace;
                 newAutocadAhu.Selected = false;
                 if (newAutocadAhu.InstallToDrw(false, false))
                 {
@@ -627,7 +627,7 @@ namespace BelviLix.Plugins.Models.AHU
             // Get the AHU position
             Position = magiComU.GetPartAttribute<Media.Media3D.Point3D>(Handle, "/part/position/wcs");
             JigglerUtils.JigglingResult jigResult = JigglerUtils.Jigg(packageList, Position);
-            if (jigResult != JigglerUtils.JigglingResult.OK)
+            if (jigResult != JigglerUtils.JigglingResult.JigglingResultOk)
             {
                 magiComU.ErasePart(packageList);
                 Handle = string.Empty;

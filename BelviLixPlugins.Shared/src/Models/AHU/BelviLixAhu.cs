@@ -53,7 +53,7 @@ namespace BelviLix.Plugins.Models.AHU
                 }
             }
 
-            UpdateAction        = UpdateActions.UPDATE;
+            UpdateAction        = UpdateActions.UpdateToExisting;
             Selected            = false;
 
             copyFrom.UpdateAction   = UpdateAction;

@@ -13,7 +13,6 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
         public enum JigglingResult
         {
             JigglingResultOk,
-            OK = JigglingResultOk,
             JigglingResultCancelled
         }
 
