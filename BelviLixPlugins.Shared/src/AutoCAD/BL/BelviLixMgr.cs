@@ -129,13 +129,13 @@ namespace BelviLix.Plugins.AutoCAD.BL
                                         try
                                         {
                                             // Load data from ahu components
-                                            ((BelviLixAhu)secondAhu).LoadBelviLixAttributes();
+                                            secondAhu.LoadBelviLixAttributes();
                                         }
                                         catch (ApplicationException ex)
                                         {
                                             if (viewOnly)
                                             {
-                                                resultAhus.Add(((BelviLixAhu)secondAhu));
+                                                resultAhus.Add(secondAhu);
                                                 resultAhus.Add(belvilixAhu);
                                                 return resultAhus;
                                             }
@@ -143,8 +143,8 @@ namespace BelviLix.Plugins.AutoCAD.BL
 
                                         }
                                         // Load system connections for units
-                                        ((BelviLixAhu)secondAhu).GetDataFromConnections(separateInletAndOutlet);
-                                        resultAhus.Add(((BelviLixAhu)secondAhu));
+                                        secondAhu.GetDataFromConnections(separateInletAndOutlet);
+                                        resultAhus.Add(secondAhu);
 
                                     }
                                 }
@@ -298,7 +298,7 @@ namespace BelviLix.Plugins.AutoCAD.BL
 
                             // When the system type cannot be read, it falls back to -1, which
                             // lands in the default case and is ignored.
-                            MagiDefines.EWA_SystemType systemTypeId = magicomUtils.GetPartAttribute<MagiDefines.EWA_SystemType>(objectHandle, "/Part/System/Type/ID", (MagiDefines.EWA_SystemType)(-1));
+                            MagiDefines.EWA_SystemType systemTypeId = magicomUtils.GetPartAttribute<MagiDefines.EWA_SystemType>(objectHandle, "/Part/System/Type/ID", MagiDefines.EWA_SystemType.Undefined);
                             string systemID = magicomUtils.GetPartAttribute<string>(objectHandle, "/Part/System/ID", string.Empty);
 
                             switch (systemTypeId)

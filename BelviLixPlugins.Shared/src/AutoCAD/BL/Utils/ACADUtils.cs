@@ -29,7 +29,6 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
                 PromptPointOptions promptPointOptions = new PromptPointOptions("");
                 promptPointOptions.Message = "\n" + text;
                 PromptPointResult result = acaddoc.Editor.GetPoint(promptPointOptions);
-                var value = result.Value;
                 if (result.Status == PromptStatus.OK)
                     return new System.Windows.Media.Media3D.Point3D(result.Value.X, result.Value.Y, result.Value.Z);
             }
@@ -417,7 +416,7 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
         {
             // The current UCS is saved before the DXF import and written back afterwards. It is
             // also stored in the shared field that RestoreCurrentCoordinateSystem uses later.
-            zmCurrentUCS = ACADMgdApp.DocumentManager.MdiActiveDocument.Editor.CurrentUserCoordinateSystem;
+            mSavedUCS = ACADMgdApp.DocumentManager.MdiActiveDocument.Editor.CurrentUserCoordinateSystem;
 
             string ret_handle = "";
 
@@ -450,7 +449,7 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
             {
                 ApplicationException exa = new ApplicationException(ex.Message);
             }
-            ACADMgdApp.DocumentManager.MdiActiveDocument.Editor.CurrentUserCoordinateSystem = zmCurrentUCS;
+            ACADMgdApp.DocumentManager.MdiActiveDocument.Editor.CurrentUserCoordinateSystem = mSavedUCS;
             return ret_handle;
         }
 
@@ -531,8 +530,7 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
                                 {
                                     if (blkRef.Bounds.HasValue)
                                     {
-                                        Autodesk.AutoCAD.DatabaseServices.Extents3d ext = new Autodesk.AutoCAD.DatabaseServices.Extents3d();
-                                        ext = blkRef.GeometricExtents;
+                                        Autodesk.AutoCAD.DatabaseServices.Extents3d ext = blkRef.GeometricExtents;
                                         ext_min = new Point3D(ext.MinPoint.X, ext.MinPoint.Y, ext.MinPoint.Z);
                                         ext_max = new Point3D(ext.MaxPoint.X, ext.MaxPoint.Y, ext.MaxPoint.Z);
                                         retVal = true;
@@ -739,10 +737,9 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
         /// <returns></returns>
         public static System.Windows.Media.Color GetRGBFromACADColorIndex(short color_index)
         {
-            // Colour index values are read through their RGB equivalents, and each channel is cast
-            // to a byte.
+            // Colour index values are read through their RGB equivalents.
             Autodesk.AutoCAD.Colors.Color acad_color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, color_index);
-            return System.Windows.Media.Color.FromRgb((byte)acad_color.Red, (byte)acad_color.Green, (byte)acad_color.Blue);
+            return System.Windows.Media.Color.FromRgb(acad_color.Red, acad_color.Green, acad_color.Blue);
         }
 
         ///<summary>
@@ -916,14 +913,14 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
             return AcadPointToDotNetPoint(my_point);
         }
 
-        private static Autodesk.AutoCAD.Geometry.Matrix3d zmCurrentUCS = new Autodesk.AutoCAD.Geometry.Matrix3d();
+        private static Autodesk.AutoCAD.Geometry.Matrix3d mSavedUCS = new Autodesk.AutoCAD.Geometry.Matrix3d();
 
         public static void RestoreCurrentCoordinateSystem()
         {
             // The field starts as an all-zero matrix, whose axes are all equal. This test skips
             // restoring until InsertDxfBlock has stored a real UCS.
-            if (!zmCurrentUCS.CoordinateSystem3d.Xaxis.Equals(zmCurrentUCS.CoordinateSystem3d.Yaxis) || !zmCurrentUCS.CoordinateSystem3d.Xaxis.Equals(zmCurrentUCS.CoordinateSystem3d.Zaxis))
-                ACADMgdApp.DocumentManager.MdiActiveDocument.Editor.CurrentUserCoordinateSystem = zmCurrentUCS;
+            if (!mSavedUCS.CoordinateSystem3d.Xaxis.Equals(mSavedUCS.CoordinateSystem3d.Yaxis) || !mSavedUCS.CoordinateSystem3d.Xaxis.Equals(mSavedUCS.CoordinateSystem3d.Zaxis))
+                ACADMgdApp.DocumentManager.MdiActiveDocument.Editor.CurrentUserCoordinateSystem = mSavedUCS;
         }
 
         /// <summary>
@@ -1069,8 +1066,7 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
             array_matrix[7] = moveByVector.Y;
             array_matrix[11] = moveByVector.Z;
 
-            double[] array = array_matrix;
-            Autodesk.AutoCAD.Geometry.Matrix3d matrix = new Autodesk.AutoCAD.Geometry.Matrix3d(array);
+            Autodesk.AutoCAD.Geometry.Matrix3d matrix = new Autodesk.AutoCAD.Geometry.Matrix3d(array_matrix);
             Autodesk.AutoCAD.Geometry.Point3d point = new Autodesk.AutoCAD.Geometry.Point3d(position.X, position.Y, position.Z);
             point = point.TransformBy(matrix);
 
@@ -1129,7 +1125,6 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
         {
             Document document = ACADMgdApp.DocumentManager.MdiActiveDocument;
             Autodesk.AutoCAD.DatabaseServices.ViewTableRecord view = document.Editor.GetCurrentView();
-            string viewport_name = document.Editor.GetCurrentView().Name;
 
             // The direction is normalised, so callers get a unit vector.
             return AcadVectorToDotNetVector(view.ViewDirection.GetNormal());

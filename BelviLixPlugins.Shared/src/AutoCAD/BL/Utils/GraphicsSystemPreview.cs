@@ -169,9 +169,9 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
             double height = Math.Abs(ViewExtentsTransformed.MaxPoint.Y - ViewExtentsTransformed.MinPoint.Y);
 
             // The camera is placed one unit from the centre along View.
-            Point3d CameraDirection = center_point + View;
+            Point3d cameraPosition = center_point + View;
 
-            mpView.SetView(CameraDirection, center_point, X, width, height);
+            mpView.SetView(cameraPosition, center_point, X, width, height);
         }
 
         /// <summary>
@@ -183,17 +183,17 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
             if (!IsInitialized())
                 return;
 
-            double Zoom = 0;
-            double Roll = 0;
-            double Twirl = 0;
-            Point3d Origin = new Point3d();
+            double viewHeight = 0;
+            double viewWidth = 0;
+            double viewTwist = 0;
+            Point3d target = new Point3d();
             Vector3d View = new Vector3d();
-            ACADUtils.GetActiveViewPortInfo(ref Zoom, ref Roll, ref Origin, ref View, ref Twirl, true);
+            ACADUtils.GetActiveViewPortInfo(ref viewHeight, ref viewWidth, ref target, ref View, ref viewTwist, true);
 
             View = View.GetNormal();
 
             Vector3d Y = View.GetPerpendicularVector().GetNormal();
-            Y = Y.RotateBy(Twirl, -View);
+            Y = Y.RotateBy(viewTwist, -View);
             Vector3d X = View.CrossProduct(Y);
 
             Point3d center_point = ViewExtents.MinPoint + 0.5 * (ViewExtents.MaxPoint - ViewExtents.MinPoint);
@@ -207,9 +207,9 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
             double width = Math.Abs(ViewExtentsTransformed.MaxPoint.X - ViewExtentsTransformed.MinPoint.X);
             double height = Math.Abs(ViewExtentsTransformed.MaxPoint.Y - ViewExtentsTransformed.MinPoint.Y);
 
-            Point3d CameraDirection = center_point + View;
+            Point3d cameraPosition = center_point + View;
 
-            mpView.SetView(CameraDirection, center_point, X, width, height);
+            mpView.SetView(cameraPosition, center_point, X, width, height);
         }
 
         public void AddEntity(Entity entity)
@@ -348,10 +348,8 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
             }
             // The rotation axis is vec1 × vec2, and its length is the sine of the angle between
             // the two points.
-            Vector3d rotVec = vec1;
-            rotVec = rotVec.CrossProduct(vec2);
-            Vector3d rotVec2 = rotVec;
-            rotVec2 = new Vector3d(rotVec2.X, rotVec2.Y, 0.0);
+            Vector3d rotVec = vec1.CrossProduct(vec2);
+            Vector3d rotVec2 = new Vector3d(rotVec.X, rotVec.Y, 0.0);
             double rotX = Math.Atan2(rotVec2.X, rotVec2.Y);
             double crossProduct = rotVec.Length;
 
@@ -369,13 +367,13 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
             { 
                 crossProduct = 1; 
             }
-            double BackupY = Math.Asin(crossProduct);
+            double orbitAngle = Math.Asin(crossProduct);
 
             // Roll and tilt bring the axis into line, the view orbits by the angle, and then the
             // tilt and roll are undone in reverse order.
             mpView.Roll(rotX);
             mpView.Orbit(0, rotY);
-            mpView.Orbit(BackupY, 0);
+            mpView.Orbit(orbitAngle, 0);
             mpView.Orbit(0, -rotY);
             mpView.Roll(-rotX);
             

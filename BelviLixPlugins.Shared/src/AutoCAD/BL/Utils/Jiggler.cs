@@ -290,11 +290,9 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
                 matrix = matrix2.PostMultiplyBy(matrix);
                 mRotationDone = true;
             }
-            double[] matArray = matrix.ToArray();
-            Matrix3d trans = new Matrix3d(matArray);
             foreach (Entity ent in mEntities)
             {
-                ent.TransformBy(trans);
+                ent.TransformBy(matrix);
             }
         }
 

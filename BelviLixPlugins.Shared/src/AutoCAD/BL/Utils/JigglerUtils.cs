@@ -68,9 +68,9 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
                                 {
                                     Int64 handleValue = System.Convert.ToInt64(part, 16);
                                     Handle handle = new Handle(handleValue);
-                                    ObjectId ids = db.GetObjectId(false, handle, 0);
+                                    ObjectId id = db.GetObjectId(false, handle, 0);
 
-                                    Entity entity = (Entity)trans.GetObject(ids, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForWrite);
+                                    Entity entity = (Entity)trans.GetObject(id, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForWrite);
                                     myJigger.AddEntity(entity);
                                 }
 

@@ -243,7 +243,7 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
                 using (Transaction tr = db.TransactionManager.StartTransaction())
                 {
                     Handle h = new Handle(Convert.ToInt64(objectHandle, 16));
-                    Entity duckIdCadObject = (Entity)tr.GetObject(doc.Database.GetObjectId(false, h, 0), OpenMode.ForRead);
+                    Entity entity = (Entity)tr.GetObject(doc.Database.GetObjectId(false, h, 0), OpenMode.ForRead);
                     AddRegAppTableRecord(tr, doc.Database, appName);
                     ResultBuffer oRb = new ResultBuffer(new TypedValue((int)DxfCode.ExtendedDataAsciiString, appName));
                     // Chunk size: 32768 less the key length, less 6.
@@ -253,16 +253,16 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
                     {
                         oRb.Add(new TypedValue((int)DxfCode.ExtendedDataAsciiString, String.Format("{0}:{1}=\"{2}\"", key, i, stringValue.Substring((i - 1) * max, (i * max) < stringValue.Length ? max : stringValue.Length - ((i - 1) * max)))));
                     }
-                    if (duckIdCadObject != null)
+                    if (entity != null)
                     {
-                        duckIdCadObject.UpgradeOpen();
+                        entity.UpgradeOpen();
                         // Entities start without an extension dictionary, so one must be created
                         // before it can be opened.
-                        if (duckIdCadObject.ExtensionDictionary.IsNull)
+                        if (entity.ExtensionDictionary.IsNull)
                         {
-                            duckIdCadObject.CreateExtensionDictionary();
+                            entity.CreateExtensionDictionary();
                         }
-                        DBDictionary extensionDictionary = (DBDictionary)tr.GetObject(duckIdCadObject.ExtensionDictionary, OpenMode.ForWrite);
+                        DBDictionary extensionDictionary = (DBDictionary)tr.GetObject(entity.ExtensionDictionary, OpenMode.ForWrite);
                         Xrecord xRecord = new Xrecord();
                         xRecord.Data = oRb;
                         // SetAt replaces any earlier Xrecord under the same key, so repeated saves
@@ -283,19 +283,18 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
         {
             Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             Database db = doc.Database;
-            ResultBuffer resultBuffer = new ResultBuffer();
 
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
                 Handle h = new Handle(Convert.ToInt64(ObjectHandle, 16));
                 Xrecord xRecord = new Xrecord();
-                Entity duckIdCadObject = tr.GetObject(doc.Database.GetObjectId(false, h, 0), OpenMode.ForRead, false) as Entity;
-                if (duckIdCadObject != null)
+                Entity entity = tr.GetObject(doc.Database.GetObjectId(false, h, 0), OpenMode.ForRead, false) as Entity;
+                if (entity != null)
                 {
                     try
                     {
                         DBDictionary extensionDictionary =
-                            (DBDictionary)tr.GetObject(duckIdCadObject.ExtensionDictionary, OpenMode.ForRead, false);
+                            (DBDictionary)tr.GetObject(entity.ExtensionDictionary, OpenMode.ForRead, false);
                         xRecord = (Xrecord)tr.GetObject(extensionDictionary.GetAt(key), OpenMode.ForRead, false);
                         return ResultBufferToString(xRecord.Data, key);
                     }
