@@ -139,8 +139,7 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
             {
                 CheckLoaded();
 
-                string strErr = mMc.getLastError();
-                return strErr;
+                return mMc.getLastError();
             }
         }
 

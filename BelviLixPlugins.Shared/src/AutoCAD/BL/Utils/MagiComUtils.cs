@@ -155,9 +155,7 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
             }
             // Zero is returned whenever the loop ends without a failing chunk, including when the
             // stream yields fewer bytes than Length.
-            result = 0;
-
-            return result;
+            return 0;
         }
 
 
@@ -799,7 +797,7 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
             // inside CreatePart.
             xmlw.WriteEndElement();
             // -1 marks no secondary system; any other value adds the Manifold element.
-            if ((int)SecondarySystemTypeID != -1)
+            if (SecondarySystemTypeID != MagiDefines.EWA_SystemType.Undefined)
             {
                 xmlw.WriteStartElement("Manifold");
                 xmlw.WriteStartElement("Secondary");
@@ -1154,9 +1152,7 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
             xmlw.Flush();
             xmlw.Close();
 
-            string msg = outBuf.ToString();
-
-            mc.CreatePart(msg, out result);
+            mc.CreatePart(outBuf.ToString(), out result);
 
             return result;
         }
@@ -1262,7 +1258,7 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
         }
 
         public void CreateProductPackage(string mainPartHandle, AcadHandlesList partHandles,
-            string Behaviour_Move, string Behaviour_Hinding, string Behaviour_BOM, string Behaviour_Calculation)
+            string Behaviour_Move, string Behaviour_Hiding, string Behaviour_BOM, string Behaviour_Calculation)
         {
             // The part list is written first; each behaviour is set only when non-empty, so empty
             // arguments keep existing values.
@@ -1271,8 +1267,8 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
             if (!string.IsNullOrEmpty(Behaviour_Move))
                 this.SetPartAttribute(mainPartHandle, "/Part/Package/Behaviour/MOVE", Behaviour_Move);
 
-            if (!string.IsNullOrEmpty(Behaviour_Hinding))
-                this.SetPartAttribute(mainPartHandle, "/Part/Package/Behaviour/Hiding", Behaviour_Hinding);
+            if (!string.IsNullOrEmpty(Behaviour_Hiding))
+                this.SetPartAttribute(mainPartHandle, "/Part/Package/Behaviour/Hiding", Behaviour_Hiding);
 
             if (!string.IsNullOrEmpty(Behaviour_BOM))
                 this.SetPartAttribute(mainPartHandle, "/Part/Package/Behaviour/BOM", Behaviour_BOM);
@@ -1329,8 +1325,6 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
         
         public bool GetPartCustomExtents(string PartHandle, out Point3D ext_min, out Point3D ext_max)
         {
-            bool ret = false;
-
             Point3D defaultValue = new Point3D();
 
             ext_min = GetPartAttribute<Point3D>(PartHandle, "/Part/Custom/ExtentsMin", defaultValue);
@@ -1338,9 +1332,7 @@ namespace BelviLix.Plugins.AutoCAD.BL.Utils
 
             // The origin doubles as the "not set" marker, so extents lying exactly at (0,0,0) make
             // this return false.
-            ret = !(ext_min == defaultValue) && !(ext_max == defaultValue);
-
-            return ret;
+            return !(ext_min == defaultValue) && !(ext_max == defaultValue);
         }
 
         public List<string> FindParts(string customPartType, string className, Dictionary<string, string> customAttributes)
