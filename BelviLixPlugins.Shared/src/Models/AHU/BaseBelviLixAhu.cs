@@ -239,8 +239,7 @@ namespace BelviLix.Plugins.Models.AHU
         {
             foreach (BelviLixAhuConnection connection in Connections)
             {
-                BelviLixAhuConnection otherConnection;
-                otherConnection = (BelviLixAhuConnection)copyFrom.Connections.Find(conn => conn.SystemType == connection.SystemType);
+                BelviLixAhuConnection otherConnection = (BelviLixAhuConnection)copyFrom.Connections.Find(conn => conn.SystemType == connection.SystemType);
                 if (otherConnection == null)
                     throw new Exception("Could not find connection handle.");
                 connection.Handle = otherConnection.Handle;
@@ -257,7 +256,6 @@ namespace BelviLix.Plugins.Models.AHU
         /// </summary>
         bool SetGeometryForTheCustomObject()
         {
-            bool retVal = false;
             MagiComUtils magiComU = MagiComUtils.GetMagiComUtilsInstance();
             Media.Media3D.Point3D minimumExtentsOriginal = new Media.Media3D.Point3D();
             Media.Media3D.Point3D maximumExtentsOriginal = new Media.Media3D.Point3D();
@@ -269,9 +267,8 @@ namespace BelviLix.Plugins.Models.AHU
             }
             if (valuesAvailable)
                 magiComU.SetPartCustomExtents(this.Handle, minimumExtentsOriginal, maximumExtentsOriginal);
-            retVal = true;
 
-            return retVal;
+            return true;
         }
 
         /// <summary>
@@ -667,8 +664,8 @@ namespace BelviLix.Plugins.Models.AHU
             // Other unit types are ignored. The new link is saved at once.
             if(relatedAhu is BaseBelviLixAhu)
             {
-                BaseBelviLixAhu newAutocadAhu = relatedAhu as BaseBelviLixAhu;
-                this.RelatedAhusHandle = newAutocadAhu.Handle;
+                BaseBelviLixAhu relatedAutocadAhu = relatedAhu as BaseBelviLixAhu;
+                this.RelatedAhusHandle = relatedAutocadAhu.Handle;
                 SaveAhu();
             }
         }
@@ -680,8 +677,7 @@ namespace BelviLix.Plugins.Models.AHU
         public void GetOffset()
         {
             //first find out the current position.
-            double currentHeight = this.Position.Z;
-            currentHeight = Math.Round(currentHeight, 1);
+            double currentHeight = Math.Round(this.Position.Z, 1);
             if (Math.Abs(currentHeight) > 0.001)
             {
                 this.InstallationHeight_mm = currentHeight;

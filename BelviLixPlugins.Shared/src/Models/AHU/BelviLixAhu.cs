@@ -159,8 +159,8 @@ namespace BelviLix.Plugins.Models.AHU
 
         protected override bool InstallToDrw(bool move, bool convertUCS = true)
         {
-            string dxf_path = CreateACADBlockFromDXF(CustomerData.ApplicationName);
-            if (dxf_path == string.Empty)
+            string block_handle = CreateACADBlockFromDXF(CustomerData.ApplicationName);
+            if (block_handle == string.Empty)
             {
                 return false;
             }
@@ -184,7 +184,7 @@ namespace BelviLix.Plugins.Models.AHU
             }
             else
             {
-                return InstallToPureAutoCAD(dxf_path, GetAhu());
+                return InstallToPureAutoCAD(block_handle, GetAhu());
             }
 
             return false;

@@ -25,8 +25,8 @@ namespace BelviLix.Plugins.Models.AHU
 			}
 
             this.Position = new Point3D(0, 0, 0);
-			string dxfPath = this.CreateACADBlockFromDXF(applicationName);
-			if (dxfPath == string.Empty)
+			string blockHandle = this.CreateACADBlockFromDXF(applicationName);
+			if (blockHandle == string.Empty)
 				return false;
 
             if(MagiComUtils.GetMagiComUtilsInstance().IsBelviLixLoaded(20130400))
@@ -41,7 +41,7 @@ namespace BelviLix.Plugins.Models.AHU
                     
                     bool inserted = false;
 
-                    var buzzer = this.Position.Z;
+                    var positionZ = this.Position.Z;
                     while(!inserted)
                     {
                         if (!this.Move(false))
@@ -51,7 +51,7 @@ namespace BelviLix.Plugins.Models.AHU
 
                         if (!insertedToDuct)
                         {
-                            Point3D newPos = new Point3D(this.Position.X, this.Position.Y, buzzer);
+                            Point3D newPos = new Point3D(this.Position.X, this.Position.Y, positionZ);
                             MagiComUtils.GetMagiComUtilsInstance().MovePart(new AcadHandlesList(this.Handle), this.Position, this.Direction, this.Normal, newPos, this.Direction, this.Normal);
                             this.Position = newPos;
                         }
@@ -62,8 +62,7 @@ namespace BelviLix.Plugins.Models.AHU
             }
             else
             {
-				string json = this.GetAhu();
-				InstallToPureAutoCAD(dxfPath, json);
+				InstallToPureAutoCAD(blockHandle, this.GetAhu());
             }
 			return false;
 		}
@@ -105,9 +104,9 @@ namespace BelviLix.Plugins.Models.AHU
             GetSearchAreaCoordinates(ahuPartDir, ahuPartPos, out searchAreaPos1, out searchAreaPos2);
 
             //3. Find duct to connect
-            Point3D upcsPos1 = ACADUtils.TransformByUCS(searchAreaPos1);
-            Point3D upcsPos2 = ACADUtils.TransformByUCS(searchAreaPos2);
-            string id = FindDuctToConnect(upcsPos1, upcsPos2);
+            Point3D ucsPos1 = ACADUtils.TransformByUCS(searchAreaPos1);
+            Point3D ucsPos2 = ACADUtils.TransformByUCS(searchAreaPos2);
+            string id = FindDuctToConnect(ucsPos1, ucsPos2);
 
             //4. create joint part and validate if duct was created
             bool retry = false;
@@ -135,16 +134,15 @@ namespace BelviLix.Plugins.Models.AHU
                 searchAreaPos2 += (-1 * ductDirection * this.Length);
 
                 // Create JointPart
-                string jp1 = magiComUtils.CreateJointPart(id, new Point3D(searchAreaPos1.X, searchAreaPos1.Y, searchAreaPos1.Z));
+                string jp1 = magiComUtils.CreateJointPart(id, searchAreaPos1);
                 string jp1Duct1;
                 string jp1Duct2;
                 // Splitting at jp1 leaves two duct pieces, and the second joint part must go on
                 // the one that still covers searchAreaPos2, which FindCloserDuct picks.
                 magiComUtils.GetTwoConnectedParts(jp1, out jp1Duct1, out jp1Duct2);
 
-                Point3D convertedPos1 = new Point3D(searchAreaPos2.X, searchAreaPos2.Y, searchAreaPos2.Z);
-                string closestDuct = this.FindCloserDuct(magiComUtils, convertedPos1, jp1Duct1, jp1Duct2);
-                string jp2 = magiComUtils.CreateJointPart(closestDuct, convertedPos1);
+                string closestDuct = this.FindCloserDuct(magiComUtils, searchAreaPos2, jp1Duct1, jp1Duct2);
+                string jp2 = magiComUtils.CreateJointPart(closestDuct, searchAreaPos2);
 
                 // Delete duct parts between jointparts
                 this.EraseDuctBetweenJointParts(jp1, jp2);
@@ -193,7 +191,6 @@ namespace BelviLix.Plugins.Models.AHU
         /// </summary>
         private string FindCloserDuct(MagiComUtils magiComUtils, Point3D point, string duct1, string duct2)
         {
-            //12.a)
             Point3D duct1End1Pos = magiComUtils.GetPartAttribute<Point3D>(duct1, "/part/connection[0]/position/wcs");
             Point3D duct1End2Pos = magiComUtils.GetPartAttribute<Point3D>(duct1, "/part/connection[1]/position/wcs");
             Vector3D diffVector1 = new Vector3D(point.X - duct1End1Pos.X, point.Y - duct1End1Pos.Y, point.Z - duct1End1Pos.Z);
@@ -208,7 +205,6 @@ namespace BelviLix.Plugins.Models.AHU
                 pos1 = duct1End2Pos;
             }
 
-            //12.b)
             Point3D duct2End1Pos = magiComUtils.GetPartAttribute<Point3D>(duct2, "/part/connection[0]/position/wcs");
             Point3D duct2End2Pos = magiComUtils.GetPartAttribute<Point3D>(duct2, "/part/connection[1]/position/wcs");
             Vector3D diffVector3 = new Vector3D(point.X - duct2End1Pos.X, point.Y - duct2End1Pos.Y, point.Z - duct2End1Pos.Z);
@@ -223,7 +219,6 @@ namespace BelviLix.Plugins.Models.AHU
                 pos2 = duct2End2Pos;
             }
 
-            //15. 
             Vector3D diffVector5 = new Vector3D(point.X - pos1.X, point.Y - pos1.Y, point.Z - pos1.Z);
             Vector3D diffVector6 = new Vector3D(point.X - pos2.X, point.Y - pos2.Y, point.Z - pos2.Z);
 
@@ -421,15 +416,14 @@ namespace BelviLix.Plugins.Models.AHU
             partPos = AlignPartWithTheDuct(ductHandle, duct1, duct2, false);
 
             // 4. Detect if duct is too short
-            Vector3D newDir = dir;
             // These points are where the joint parts will go; both must fall strictly inside the
             // duct segment.
-            Point3D ductSearchAreaEnd1 = partPos + (newDir * this.Length);
-            Point3D ductSearchAreaEnd2 = partPos + ((newDir * -1) * this.Length);
+            Point3D ductSearchAreaEnd1 = partPos + (dir * this.Length);
+            Point3D ductSearchAreaEnd2 = partPos + ((dir * -1) * this.Length);
 
             // Check if component is connected too near to the jointpart
-            Vector3D ductEndToStart = new Vector3D(ductStart.X - ductEnd.X, ductStart.Y - ductEnd.Y, ductStart.Z - ductEnd.Z); ;
-            Vector3D ductStartToSearchArea1 = new Vector3D(ductStart.X - ductSearchAreaEnd1.X, ductStart.Y - ductSearchAreaEnd1.Y, ductStart.Z - ductSearchAreaEnd1.Z); ;
+            Vector3D ductEndToStart = new Vector3D(ductStart.X - ductEnd.X, ductStart.Y - ductEnd.Y, ductStart.Z - ductEnd.Z);
+            Vector3D ductStartToSearchArea1 = new Vector3D(ductStart.X - ductSearchAreaEnd1.X, ductStart.Y - ductSearchAreaEnd1.Y, ductStart.Z - ductSearchAreaEnd1.Z);
             Vector3D ductEndToSearchArea1 = new Vector3D(ductSearchAreaEnd1.X - ductEnd.X, ductSearchAreaEnd1.Y - ductEnd.Y, ductSearchAreaEnd1.Z - ductEnd.Z);
             Vector3D ductStartToSearchArea2 = new Vector3D(ductStart.X - ductSearchAreaEnd2.X, ductStart.Y - ductSearchAreaEnd2.Y, ductStart.Z - ductSearchAreaEnd2.Z);
             Vector3D ductEndToSearchArea2 = new Vector3D(ductSearchAreaEnd2.X - ductEnd.X, ductSearchAreaEnd2.Y - ductEnd.Y, ductSearchAreaEnd2.Z - ductEnd.Z);
@@ -487,16 +481,16 @@ namespace BelviLix.Plugins.Models.AHU
 
         private string FindDuctToConnect(Point3D pos1, Point3D pos2)
         {
-            string handle = string.Empty;
-            string handle2 = string.Empty;
+            string selectedHandles = string.Empty;
+            string ductHandle = string.Empty;
             // SelectPart returns handles separated by spaces; the first one whose type is Duct
             // (case ignored) is used and the others are skipped.
-            handle = MagiComUtils.GetMagiComUtilsInstance().SelectPart(pos1.X, pos1.Y, pos1.Z, pos2.X, pos2.Y, pos2.Z, string.Empty);
+            selectedHandles = MagiComUtils.GetMagiComUtilsInstance().SelectPart(pos1.X, pos1.Y, pos1.Z, pos2.X, pos2.Y, pos2.Z, string.Empty);
 
-            if (string.IsNullOrEmpty(handle))
+            if (string.IsNullOrEmpty(selectedHandles))
                 return string.Empty;
 
-            string[] handles = handle.Split(' ');
+            string[] handles = selectedHandles.Split(' ');
             foreach (string newHandle in handles)
             {
                 if (newHandle != string.Empty)
@@ -504,12 +498,12 @@ namespace BelviLix.Plugins.Models.AHU
                     string partType = MagiComUtils.GetMagiComUtilsInstance().GetPartAttribute<string>(newHandle, "/part/type/name");
                     if (partType.Equals("Duct", StringComparison.CurrentCultureIgnoreCase))
                     {
-                        handle2 = newHandle;
+                        ductHandle = newHandle;
                         break;
                     }
                 }
             }
-            return handle2;
+            return ductHandle;
         }
 
         public BelviLixAhuComponent()

@@ -77,8 +77,7 @@ namespace BelviLix.Plugins.Models.AHU
 
         public void WriteConnectionStubDuctData()
         {
-            string soundPressuresStr = TypeConversion.GetSpaceDelimeteredString(this.SoundGeneration_dB);
-            MagiComUtils.GetMagiComUtilsInstance().SetPartAttribute(this.Handle, "/part/sound/generation/db", soundPressuresStr);
+            MagiComUtils.GetMagiComUtilsInstance().SetPartAttribute(this.Handle, "/part/sound/generation/db", TypeConversion.GetSpaceDelimeteredString(this.SoundGeneration_dB));
 
             // Outdoor and exhaust connections get no airflow limits.
             if (this.SystemType != "outdoor" && this.SystemType != "exhaust")
