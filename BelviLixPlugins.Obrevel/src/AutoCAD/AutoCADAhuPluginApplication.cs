@@ -167,13 +167,11 @@ namespace BelviLix.Plugins.AutoCAD
 
                 // Only the first unit in the imported file is compared, and it must be a
                 // BelviLixAhu, or the part-type check below cannot run.
-                var hitAhu = (PluginAhu)projectOut.Ahus[0];
-
-                var hitMagiAhu = hitAhu as BelviLixAhu;
+                var importedAhu = projectOut.Ahus[0] as BelviLixAhu;
 
                 // The check ignores case. A file whose part type differs from a freshly
                 // initialised unit of this customer is rejected, and null is returned.
-                if (!hitMagiAhu.MagiPartType.ToLower().Equals(ahu.MagiPartType.ToLower()))
+                if (!importedAhu.MagiPartType.ToLower().Equals(ahu.MagiPartType.ToLower()))
                 {
                     System.Windows.MessageBox.Show("This file is not compatible for " + customerData.ApplicationName + ". Import command will be cancelled.", customerData.GetApplicationNameVersion());
                     return null;
@@ -216,17 +214,16 @@ namespace BelviLix.Plugins.AutoCAD
             var warningTexts = new List<string>();
 
             // Each unit adds its own warnings. The joined text separates them with a blank line.
-            ahus.ForEach(a => warningTexts.AddRange(((PluginAhu)a).Validate(customerData, true)));
+            ahus.ForEach(a => warningTexts.AddRange(a.Validate(customerData, true)));
 
             if (warningTexts.Count > 0)
             {
-                string[] arr = warningTexts.ToArray();
                 var warningView = new BelviLix.Plugins.UI.Views.WarningView();
-                warningView.DataContext = string.Join("\n\n", arr);
+                warningView.DataContext = string.Join("\n\n", warningTexts.ToArray());
                 var result = warningView.ShowDialog();
                 // The units are returned only when there were warnings and the user accepted the
                 // dialog; in every other case the result is null.
-                if (result.GetValueOrDefault() == true && result == true)
+                if (result == true)
                 {
                     return ahus;
                 }
@@ -347,7 +344,7 @@ namespace BelviLix.Plugins.AutoCAD
         protected override bool MapComponentsToAhu(PluginAhu selectedAhu, PluginAhu newAhu)
         {
             // MagiPlugin instance can contain AHU or Components. InstallPluginAHUView shows AHU and Components -> Map components to AHU
-            if ((selectedAhu.Childs.FindAll(component => ((PluginAhu)component).UpdateAction == UpdateActions.Remove).Count > 0 ||
+            if ((selectedAhu.Childs.FindAll(component => component.UpdateAction == UpdateActions.Remove).Count > 0 ||
                          newAhu.Childs.Count > selectedAhu.Childs.Count))
             {
                 foreach (var component in newAhu.Childs)
@@ -386,7 +383,7 @@ namespace BelviLix.Plugins.AutoCAD
 
             // Remembered here and restored at the end, so activating the plugin tab to set it up
             // does not switch the user's tab.
-            var tmpTab = ribbon.ActiveTab;
+            var oldActiveTab = ribbon.ActiveTab;
 
             foreach (var tab in ribbon.Tabs)
             {
@@ -433,7 +430,7 @@ namespace BelviLix.Plugins.AutoCAD
 
             panel.IsVisible = true;
 
-            ribbon.ActiveTab = tmpTab;
+            ribbon.ActiveTab = oldActiveTab;
 
             return panel;
         }
@@ -443,10 +440,10 @@ namespace BelviLix.Plugins.AutoCAD
             string executeString = command.MethodName;
             string text = command.Name;
             ImageSource largeImage = command.LargeImage;
-            ImageSource image = command.SmallImage;
-            string toolTipTitle = command.Tooltip;
+            ImageSource smallImage = command.SmallImage;
+            string tooltipText = command.Tooltip;
             string description = command.Description;
-            ImageSource image1 = command.TooltipImage;
+            ImageSource tooltipImage = command.TooltipImage;
 
             RibbonButton btn = new RibbonButton();
             // This is the command string that CommandHandler sends to the command line.
@@ -459,7 +456,7 @@ namespace BelviLix.Plugins.AutoCAD
             btn.ShowText = true;
             btn.ShowImage = true;
             btn.LargeImage = largeImage;
-            btn.Image = image;
+            btn.Image = smallImage;
             btn.KeyTip = text;
             btn.Size = RibbonItemSize.Large;
             btn.Orientation = System.Windows.Controls.Orientation.Vertical;
@@ -468,9 +465,9 @@ namespace BelviLix.Plugins.AutoCAD
 
             RibbonToolTip toolTip = new RibbonToolTip();
             toolTip.Title = text;
-            toolTip.Content = toolTipTitle;
+            toolTip.Content = tooltipText;
             toolTip.ExpandedContent = description;
-            toolTip.ExpandedImage = image1;
+            toolTip.ExpandedImage = tooltipImage;
             toolTip.IsHelpEnabled = false;
             btn.ToolTip = toolTip;
             btn.IsToolTipEnabled = true;
@@ -665,13 +662,10 @@ namespace BelviLix.Plugins.AutoCAD
         /// </summary>
         private void LoadCuix()
         {
-            string cuixPath = "";
-
             // First try fetch path from repository
-            cuixPath = CustomerData.GetCUIXFilePath();
+            string cuixPath = CustomerData.GetCUIXFilePath();
 
-            string filename = cuixPath;
-            if (!File.Exists(filename))
+            if (!File.Exists(cuixPath))
             {
                 throw new ApplicationException("Could not find the missing file: " + cuixPath);
             }

@@ -120,8 +120,7 @@ namespace BelviLix.Plugins.ViewModels
                     using (var transaction = acDoc.TransactionManager.StartTransaction())
                     {
                         // Opened for write because the arrows are appended to the current space.
-                        ACAD.DatabaseServices.DBObject dbObject = transaction.GetObject(acDoc.Database.CurrentSpaceId, ACAD.DatabaseServices.OpenMode.ForWrite);
-                        ACAD.DatabaseServices.BlockTableRecord currSpaceBlTabRec = dbObject as ACAD.DatabaseServices.BlockTableRecord;
+                        ACAD.DatabaseServices.BlockTableRecord currSpaceBlTabRec = transaction.GetObject(acDoc.Database.CurrentSpaceId, ACAD.DatabaseServices.OpenMode.ForWrite) as ACAD.DatabaseServices.BlockTableRecord;
 
                         ACAD.DatabaseServices.Entity blockRefDataSourceClone = null;
                         // Every path that sets blockRefDataSourceClone also replaces this value,
@@ -165,21 +164,21 @@ namespace BelviLix.Plugins.ViewModels
                                         }
 
                                         // Previously visible custom extents component graphics
-                                        System.Windows.Media.Media3D.Point3D pdtA, pdtB;
+                                        System.Windows.Media.Media3D.Point3D extentsMin, extentsMax;
                                         // The custom extent corners are moved with the unit
                                         // matrix, or the component's world matrix, before being
                                         // passed to the preview.
-                                        if (comUtilsInstance.GetPartCustomExtents(ahu_.Handle, out pdtA, out pdtB))
+                                        if (comUtilsInstance.GetPartCustomExtents(ahu_.Handle, out extentsMin, out extentsMax))
                                         {
                                             System.Windows.Media.Media3D.Matrix3D ahu_parent_pcs2wcs = ahu_.GetTransformationMatrix();
                                             if (ahu_.IsComponent)
                                             {
                                                 ahu_parent_pcs2wcs = ahu_.GetWorldTransformationOfComponent();
                                             }
-                                            pdtA = ahu_parent_pcs2wcs.Transform(pdtA);
-                                            pdtB = ahu_parent_pcs2wcs.Transform(pdtB);
+                                            extentsMin = ahu_parent_pcs2wcs.Transform(extentsMin);
+                                            extentsMax = ahu_parent_pcs2wcs.Transform(extentsMax);
 
-                                            graphicsPreview.AddEntity(blockRefDataSourceClone, pdtA, pdtB);
+                                            graphicsPreview.AddEntity(blockRefDataSourceClone, extentsMin, extentsMax);
                                         }
                                         else
                                         {
@@ -232,15 +231,15 @@ namespace BelviLix.Plugins.ViewModels
                             List<ACAD.DatabaseServices.Entity> arrowEntityList = CreateAirflowArrows(blockTransformation,
                                 ahu_.CustomerData?.SupplySystemColor, ahu_.CustomerData?.OutdoorSystemColor, ahu_.CustomerData?.ExtractSystemColor, ahu_.CustomerData?.ExhaustSystemColor);
 
-                            foreach (ACAD.DatabaseServices.Entity atrow in arrowEntityList)
+                            foreach (ACAD.DatabaseServices.Entity arrow in arrowEntityList)
                             {
-                                createdEntities.Add(atrow);
+                                createdEntities.Add(arrow);
                                 // The arrows are added to the transaction, so the dialog's
                                 // transaction, which is aborted afterwards, takes them out of the
                                 // drawing again.
-                                currSpaceBlTabRec.AppendEntity(atrow);
-                                transaction.AddNewlyCreatedDBObject(atrow, true);
-                                graphicsPreview.AddEntity(atrow);
+                                currSpaceBlTabRec.AppendEntity(arrow);
+                                transaction.AddNewlyCreatedDBObject(arrow, true);
+                                graphicsPreview.AddEntity(arrow);
                             }
 
                             // Every rebuild resets to a fixed direction and zoom, so the user's
