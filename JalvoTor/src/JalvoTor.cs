@@ -84,8 +84,7 @@ namespace JalvoTor
         {
             get
             {
-                string status = statistics.Action.ToString();
-                return status.Replace("_", " ");
+                return statistics.Action.ToString().Replace("_", " ");
             }
         }
 
@@ -134,9 +133,8 @@ namespace JalvoTor
         {
             // Cast relies on the Server enum in MagiTelemetry.Lib having the same underlying
             // values as TelemetryServer.
-            MagiTelemetry.Lib.Server magiTelemetryServer = (MagiTelemetry.Lib.Server)server;
             // Must run before any Add call, since the sends below go through this client.
-            MagiTelemetryClient.Initialize(BELVILIX_PLUGINS_STATS_CLIENT_ID, magiTelemetryServer);
+            MagiTelemetryClient.Initialize(BELVILIX_PLUGINS_STATS_CLIENT_ID, (MagiTelemetry.Lib.Server)server);
         }
 
         public void AddInsertStats(PluginStats stats)

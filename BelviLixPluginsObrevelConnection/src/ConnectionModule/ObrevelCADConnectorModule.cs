@@ -21,11 +21,11 @@ namespace BelviLix.Plugins.Obrevel.ConnectionModule
 
         public override AhuProject OpenDimensioningSoftware(AhuProject projectIn, CustomerData customerData, ConnectionMode mode, out bool? retVal)
         {
-            string mruUri = String.Empty;
-            Registry.ReadString(customerData.RegistryFolder + @"\Any Version", "LastInstalledVersionFolder", ref mruUri);
+            string programPath = String.Empty;
+            Registry.ReadString(customerData.RegistryFolder + @"\Any Version", "LastInstalledVersionFolder", ref programPath);
             // Appended directly, so the stored folder must already end with a path separator.
-            mruUri += "DnWin.exe";
-            return OpenDimensioningSoftware(projectIn, customerData, mode, out retVal, mruUri);
+            programPath += "DnWin.exe";
+            return OpenDimensioningSoftware(projectIn, customerData, mode, out retVal, programPath);
 		}
 
         protected override string GetArgumentsForDimensioningProgram(AhuProject projectIn, ConnectionMode mode, string xmlFileName)
