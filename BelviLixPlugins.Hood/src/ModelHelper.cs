@@ -13,8 +13,8 @@ namespace BelviLix.Plugins
             }
 
             System.IO.MemoryStream gmModel = new System.IO.MemoryStream();
-            DxfConverter dxfFile = new DxfConverter( dxf );
-            dxfFile.ConvertToGmModel( gmModel );
+            DxfConverter converter = new DxfConverter( dxf );
+            converter.ConvertToGmModel( gmModel );
             // Rewind so callers read the model from the start; the converter leaves the position
             // at the end of what it wrote.
             gmModel.Position = 0;

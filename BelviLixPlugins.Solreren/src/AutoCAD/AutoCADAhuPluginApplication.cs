@@ -100,10 +100,10 @@ namespace BelviLix.Plugins.AutoCAD
                             }
                             else // Add button to the split button
                             {
-                                RibbonSplitButton alsbtn = GetPluginRibbonSplitButton(panel);
+                                RibbonSplitButton splitButton = GetPluginRibbonSplitButton(panel);
                                 foreach (CommandData command in group)
                                 {
-                                    AddPluginButton(alsbtn.Items, command);
+                                    AddPluginButton(splitButton.Items, command);
                                 }
                             }
                         }
@@ -267,8 +267,8 @@ namespace BelviLix.Plugins.AutoCAD
 
             List<PluginAhu> currentAhus = BelviLixMgr.GetBelviLixSystems();
             AutoCADInstallViewModel autoCADInstallVM = new AutoCADInstallViewModel(customerData, currentAhus, projectOut, InstallViewMode.UpdateSelectionComparison, true);
-            bool? isAhuInstalled = ShowInstallDialog(autoCADInstallVM, InstallViewMode.UpdateSelectionComparison);
-            if (isAhuInstalled == true)
+            bool? dialogResult = ShowInstallDialog(autoCADInstallVM, InstallViewMode.UpdateSelectionComparison);
+            if (dialogResult == true)
             {
                 foreach (BelviLixAhu oldAhu in originalAhus)
                 {
@@ -487,16 +487,16 @@ namespace BelviLix.Plugins.AutoCAD
             singleCommandButton.IsToolTipEnabled = true;
 
             // Add button only if does not exsits
-            bool addButton = false;
+            bool isContained = false;
             foreach (RibbonItem item in items)
             {
                 if (item.Name.Equals(singleCommandButton.Name))
                 {
-                    addButton = true;
+                    isContained = true;
                 }
             }
 
-            if (!addButton)
+            if (!isContained)
                 items.Add(singleCommandButton);
         }
 
@@ -515,28 +515,28 @@ namespace BelviLix.Plugins.AutoCAD
         /// </summary>
         private RibbonSplitButton GetPluginRibbonSplitButton(RibbonPanel parent)
         {
-            RibbonSplitButton alsbtn = new RibbonSplitButton();
-            alsbtn.Text = CustomerData.Customer;
+            RibbonSplitButton splitButton = new RibbonSplitButton();
+            splitButton.Text = CustomerData.Customer;
             if (CustomerData.Commands.Count > 0)
-                alsbtn.Text = CustomerData.Commands[0].PanelName;
-            alsbtn.ShowText = true;
-            alsbtn.ShowImage = true;
-            alsbtn.IsSplit = true;
-            alsbtn.Size = RibbonItemSize.Large;
+                splitButton.Text = CustomerData.Commands[0].PanelName;
+            splitButton.ShowText = true;
+            splitButton.ShowImage = true;
+            splitButton.IsSplit = true;
+            splitButton.Size = RibbonItemSize.Large;
 
             // Add button only if does not exsits
             foreach (RibbonItem item in parent.Source.Items)
             {
-                if (item.Text.Equals(alsbtn.Text))
+                if (item.Text.Equals(splitButton.Text))
                 {
                     if (item is RibbonSplitButton)
                         return item as RibbonSplitButton;
                 }
             }
 
-            parent.Source.Items.Add(alsbtn);
+            parent.Source.Items.Add(splitButton);
 
-            return alsbtn;
+            return splitButton;
         }
 
         /// <summary>
@@ -545,13 +545,13 @@ namespace BelviLix.Plugins.AutoCAD
         /// </summary>
         private bool? ShowInstallDialog(AutoCADInstallViewModel autoCADInstallVM, InstallViewMode viewMode)
         {
-            bool? isAhuInstalled = false;
+            bool? dialogResult = false;
             using (var transaction = ACAD.DocumentManager.MdiActiveDocument.TransactionManager.StartTransaction())
             {
                 AutoCADInstallView dialog = new AutoCADInstallView(autoCADInstallVM);
                 try
                 {
-                    isAhuInstalled = dialog.ShowDialog();
+                    dialogResult = dialog.ShowDialog();
                 }
                 catch (Autodesk.AutoCAD.Runtime.Exception) { }
 
@@ -563,7 +563,7 @@ namespace BelviLix.Plugins.AutoCAD
             if (viewMode != InstallViewMode.View)
                 ACADUtils.RestoreCurrentCoordinateSystem();
 
-            return isAhuInstalled;
+            return dialogResult;
         }
 
         /// <summary>
@@ -572,7 +572,7 @@ namespace BelviLix.Plugins.AutoCAD
         /// </summary>
         private void InstallProducts(List<InstallPluginAhuViewModel> installPluginAhuViewModel, InstallViewMode mode = InstallViewMode.Import)
         {
-            Dictionary<string, List<BelviLixAhu>> multipleAhus = new Dictionary<string, List<BelviLixAhu>>();
+            Dictionary<string, List<BelviLixAhu>> relatedAhus = new Dictionary<string, List<BelviLixAhu>>();
             foreach (var ahu in installPluginAhuViewModel)
             {
                 BelviLixAhu ahuItem = ahu.Ahu as BelviLixAhu;
@@ -606,21 +606,21 @@ namespace BelviLix.Plugins.AutoCAD
                 }
             }
 
-            List<BelviLixAhu> _multipleAhus = new List<BelviLixAhu>();
+            List<BelviLixAhu> selectedAhus = new List<BelviLixAhu>();
             foreach (var ahu in installPluginAhuViewModel)
             {
                 BelviLixAhu ahuItem = ahu.Ahu as BelviLixAhu;
                 if (ahuItem != null && ahuItem.Selected)
                 {
-                    _multipleAhus.Add(ahuItem);
+                    selectedAhus.Add(ahuItem);
                 }
             }
-            foreach(BelviLixAhu ahu in _multipleAhus)
+            foreach(BelviLixAhu ahu in selectedAhus)
             {
-                if (!multipleAhus.ContainsKey(ahu.ID))
+                if (!relatedAhus.ContainsKey(ahu.ID))
                 {
                     // find all ahus with the same ID
-                    List<BelviLixAhu> ahusWithSameID = _multipleAhus.FindAll(ah => ah.ID == ahu.ID);
+                    List<BelviLixAhu> ahusWithSameID = selectedAhus.FindAll(ah => ah.ID == ahu.ID);
                     // For IDs shared by several units, each unit stores the handle of another unit
                     // with that ID; with three or more units all point to the first one not equal
                     // to themselves, e.g. A to B, B to A, C to A.
@@ -630,11 +630,11 @@ namespace BelviLix.Plugins.AutoCAD
                         {
                             ahuWithSameID.RelatedAhusHandle = ahusWithSameID.Find(relatedAhu => relatedAhu.Handle != ahuWithSameID.Handle).Handle;
                         }
-                        multipleAhus.Add(ahu.ID, ahusWithSameID);
+                        relatedAhus.Add(ahu.ID, ahusWithSameID);
                     }
                 }
             }
-            foreach (BelviLixAhu ahu in _multipleAhus)
+            foreach (BelviLixAhu ahu in selectedAhus)
             {
                 ahu.SaveAhu();
             }
